@@ -1,0 +1,14 @@
+namespace GojoSatoruMod.Sukuna
+{
+    /// <summary>
+    /// The package version.
+    /// </summary>
+    internal static class GeneratedVersion
+    {
+        /// <summary>
+        /// Being const, this value is compiled into every use; rebuild dependents after changing
+        /// it.
+        /// </summary>
+        internal const string Value = "1.4.1";
+    }
+}
