@@ -1,17 +1,17 @@
-using System;
-
 namespace SukunaHost
 {
-    /// <summary>The start: reads commands from standard input, one a line.</summary>
+    /// <summary>The start: does the loader's and the game's part, then reads commands from
+    /// standard input, one a line, and prints the replies.</summary>
     public static class Program
     {
         public static int Main(string[] args)
         {
+            Session session = Session.Start();
             string line;
-            while ((line = Console.In.ReadLine()) != null)
+            while ((line = System.Console.In.ReadLine()) != null)
             {
                 if (line.Trim() == "quit") break;
-                Console.WriteLine("? " + line);
+                System.Console.WriteLine("> " + session.Execute(line));
             }
             return 0;
         }

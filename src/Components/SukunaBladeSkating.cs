@@ -1,238 +1,268 @@
-using System;
+using GojoSatoruMod.States;
 using GojoSatoruMod.Visuals;
 using RoR2;
+using RoR2.Projectile;
 using UnityEngine;
-using UnityEngine.Networking;
 
 namespace GojoSatoruMod.Components
 {
-    // More ground speed while the blade stance is engaged and moving; using a combat skill drops the stance.
-    internal sealed class SukunaBladeSkating : MonoBehaviour, IGlideCharge
-    {
-        internal const float ChargeDuration = 2.5f;
-        internal const float SkateSpeedScale = 1.9f;
-        private const float ChargeDrainDuration = 1.125f;
-        private const float FootingCharge = 0.2f;
-        private const float SkateGrip = 0.45f;
-        private const float CarveTurnRate = 540f;
-        private const float MinimumTravelSpeed = 1f;
-        private const float ExternalSpeedMargin = 1.1f;
-        private const float RecalculateStep = 0.02f;
+	/// <summary>
+	/// Stance skating: moving on the ground builds charge, which raises move speed through a stats
+	/// hook and lets grounded turns carve while keeping speed.
+	/// </summary>
+	internal sealed class SukunaBladeSkating : MonoBehaviour, IGlideCharge
+	{
+		internal const float ChargeDuration = 2.5f;
+		internal const float SkateSpeedScale = 1.9f;
+		private const float FootingCharge = 0.2f;
+		private const float SkateGrip = 0.45f;
+		private const float CarveTurnRate = 540f;
 
-        private static bool hooked;
-        /// <summary>
-        /// Counts enabled instances. The stat hook does nothing while the count is zero. The hook
-        /// itself is added only once per process.
-        /// </summary>
-        private static int active;
+		// Below this the body is stepping around rather than going somewhere, and nothing is earned.
+		private const float MinimumTravelSpeed = 1f;
 
-        private CharacterBody body;
-        private CharacterMotor motor;
-        private JujutsuStance stance;
+		// A body moving this much faster than its move speed is being carried - a charge, a blast,
+		// a launcher - and is spared the turning.
+		private const float ExternalSpeedMargin = 1.1f;
 
-        private float charge;
-        /// <summary>
-        /// Starts at -1 so the first change in charge always leads to a stat recalculation.
-        /// </summary>
-        private float appliedCharge = -1f;
-        private Vector3 previousPosition;
-        private bool positionSampled;
-        private float heldSpeed;
+		private const float RecalculateStep = 0.02f;
+		private static bool hooked;
+		/// <summary>
+		/// A count of enabled components, so the global hook can return early when no one is
+		/// skating.
+		/// </summary>
+		private static int active;
 
-        public float Charge => charge;
+		private CharacterBody body;
+		private CharacterMotor motor;
+		private JujutsuStance stance;
 
-        internal static void Initialize()
-        {
-            if (hooked)
-            {
-                return;
-            }
-            hooked = true;
-            On.RoR2.CharacterBody.RecalculateStats += AddSkatingSpeed;
-        }
+		private float charge;
+		private Vector3 previousPosition;
+		private bool positionSampled;
+		private float heldSpeed;
 
-        private void Awake()
-        {
-            body = GetComponent<CharacterBody>();
-            motor = GetComponent<CharacterMotor>();
-            stance = GetComponent<JujutsuStance>();
-        }
+		public float Charge
+		{
+			get { return charge; }
+		}
 
-        private void OnEnable()
-        {
-            active++;
-            if (body)
-            {
-                body.onSkillActivatedAuthority += DropTheBlades;
-            }
-        }
+		internal static void Initialize()
+		{
+			// The hook is static and is added once, however many bodies call this.
+			if (hooked)
+				return;
 
-        private void OnDisable()
-        {
-            active--;
-            if (body)
-            {
-                body.onSkillActivatedAuthority -= DropTheBlades;
-            }
-            // Disabling always clears sprinting in any direction, even if the stance is still
-            // engaged.
-            AllowEveryDirection(false);
-        }
+			hooked = true;
+			On.RoR2.CharacterBody.RecalculateStats += AddSkatingSpeed;
+		}
 
-        private void DropTheBlades(GenericSkill skill)
-        {
-            if (!skill || !skill.isCombatSkill || !stance)
-            {
-                return;
-            }
-            stance.Set(false);
-        }
+		private void Awake()
+		{
+			body = GetComponent<CharacterBody>();
+			motor = GetComponent<CharacterMotor>();
+			stance = GetComponent<JujutsuStance>();
+		}
 
-        private void FixedUpdate()
-        {
-            if (!body)
-            {
-                return;
-            }
-            float deltaTime = Time.fixedDeltaTime;
-            bool engaged = stance && stance.Engaged;
-            AllowEveryDirection(engaged);
+		private void OnEnable()
+		{
+			active++;
 
-            float travel = MeasureTravel(deltaTime, out bool grounded);
-            bool skating = engaged && travel >= MinimumTravelSpeed;
-            // Charge builds only while skating on the ground, taking 2.5 s from empty to full. It
-            // holds while skating in the air and drains in 1.125 s when not skating.
-            if (skating && grounded)
-            {
-                charge += deltaTime / ChargeDuration;
-            }
-            else if (!skating)
-            {
-                charge -= deltaTime / ChargeDrainDuration;
-            }
-            charge = Mathf.Clamp01(charge);
-            Carve(deltaTime);
+			if (body)
+			{
+				body.onSkillActivatedAuthority += DropTheBlades;
+			}
+		}
 
-            if (charge == appliedCharge)
-            {
-                return;
-            }
-            // Stats are recalculated only when charge has moved by 0.02 or reaches 0 or 1, so the
-            // end values are always applied exactly.
-            if (charge <= 0f || charge >= 1f || Mathf.Abs(charge - appliedCharge) >= RecalculateStep)
-            {
-                appliedCharge = charge;
-                body.RecalculateStats();
-            }
-        }
+		private void OnDisable()
+		{
+			active--;
 
-        private float MeasureTravel(float deltaTime, out bool grounded)
-        {
-            Vector3 position = transform.position;
-            float speed = positionSampled && deltaTime > 0f
-                ? Vector3.ProjectOnPlane(position - previousPosition, Vector3.up).magnitude / deltaTime
-                : 0f;
-            previousPosition = position;
-            positionSampled = true;
+			if (body)
+			{
+				body.onSkillActivatedAuthority -= DropTheBlades;
+			}
 
-            // Without authority the motor velocity is not used. Speed comes from the change in
-            // position over the step, and the body counts as grounded.
-            if (!Util.HasEffectiveAuthority(gameObject))
-            {
-                grounded = true;
-                return speed;
-            }
+			// The sprint-any-direction flag is cleared on disable, so it does not stay set on the
+			// body.
+			AllowEveryDirection(false);
+		}
 
-            grounded = motor && motor.isGrounded;
-            return Vector3.ProjectOnPlane(motor ? motor.velocity : Vector3.zero, Vector3.up).magnitude;
-        }
+		// Any combat skill leaves the stance.
+		private void DropTheBlades(GenericSkill skill)
+		{
+			if (!skill || !skill.isCombatSkill || !stance)
+				return;
 
-        // Turns the horizontal heading toward the input; the vertical velocity is kept.
-        private void Carve(float deltaTime)
-        {
-            if (charge <= 0f || deltaTime <= 0f || !motor || !motor.isGrounded ||
-                !Util.HasEffectiveAuthority(gameObject))
-            {
-                heldSpeed = 0f;
-                return;
-            }
+			stance.Set(false);
+		}
 
-            Vector3 intent = Vector3.ProjectOnPlane(motor.moveDirection, Vector3.up);
-            if (intent.sqrMagnitude < 0.0001f)
-            {
-                heldSpeed = 0f;
-                return;
-            }
+		private void FixedUpdate()
+		{
+			if (!body)
+				return;
 
-            Vector3 velocity = motor.velocity;
-            Vector3 horizontal = new(velocity.x, 0f, velocity.z);
-            float current = horizontal.magnitude;
-            // Horizontal speed above 1.1 times move speed is left alone.
-            if (current < MinimumTravelSpeed || current > body.moveSpeed * ExternalSpeedMargin)
-            {
-                heldSpeed = 0f;
-                return;
-            }
+			float deltaTime = Time.fixedDeltaTime;
+			bool engaged = stance && stance.Engaged;
 
-            float ownCeiling = body.moveSpeed * Mathf.Clamp01(intent.magnitude);
-            // Speed lost in a turn is restored up to the previous held speed, but never above what
-            // the input asks for.
-            float held = Mathf.Max(current, Mathf.Min(heldSpeed, ownCeiling));
-            // At full charge the heading turns at most 540°/s, which is 10.8° per 0.02 s step.
-            float maxTurn = CarveTurnRate * charge * deltaTime;
-            float turn = Mathf.Clamp(Vector3.SignedAngle(horizontal, intent, Vector3.up), -maxTurn, maxTurn);
-            Vector3 carved = Quaternion.AngleAxis(turn, Vector3.up) * (horizontal / current * held);
+			AllowEveryDirection(engaged);
 
-            motor.velocity = new Vector3(carved.x, velocity.y, carved.z);
-            heldSpeed = held;
-        }
+			bool grounded;
+			float travel = MeasureTravel(deltaTime, out grounded);
 
-        private void AllowEveryDirection(bool allowed)
-        {
-            if (!body)
-            {
-                return;
-            }
-            if (allowed)
-            {
-                body.bodyFlags |= CharacterBody.BodyFlags.SprintAnyDirection;
-            }
-            else
-            {
-                body.bodyFlags &= ~CharacterBody.BodyFlags.SprintAnyDirection;
-            }
-        }
+			bool skating = engaged && travel >= MinimumTravelSpeed;
 
-        private static void AddSkatingSpeed(On.RoR2.CharacterBody.orig_RecalculateStats original, CharacterBody self)
-        {
-            original.Invoke(self);
-            if (active <= 0 || !self)
-            {
-                return;
-            }
-            SukunaBladeSkating skating = self.GetComponent<SukunaBladeSkating>();
-            if (!skating || skating.charge <= 0f)
-            {
-                return;
-            }
+			if (skating && grounded)
+			{
+				charge += deltaTime / ChargeDuration;
+			}
+			else if (!skating)
+			{
+				charge -= deltaTime / 1.125f;
+			}
 
-            // Progress below FootingCharge ramps up to the run cap, above it ramps the rest.
-            float charge = skating.charge;
-            float run = Mathf.Max(1f, self.sprintingSpeedMultiplier);
-            // With a run multiplier of 1.45: charge 0.1 gives 1.225, and charge 0.6 gives 1.45 +
-            // (2.755 − 1.45) × 0.5 ≈ 2.10.
-            float carving = charge < FootingCharge
-                ? Mathf.Lerp(1f, run, charge / FootingCharge)
-                : Mathf.Lerp(run, run * SkateSpeedScale, (charge - FootingCharge) / (1f - FootingCharge));
-            float sprinting = self.isSprinting ? run : 1f;
-            // While sprinting, the run multiplier is divided out so it is not applied twice. The
-            // factor never drops below 1.
-            float factor = Mathf.Max(1f, carving / sprinting);
+			charge = Mathf.Clamp01(charge);
+			Carve(deltaTime);
 
-            self.moveSpeed *= factor;
-            // Acceleration eases toward 0.45 of the boosted value at full charge. For example,
-            // factor 2 at charge 1 gives 0.9.
-            self.acceleration *= factor * Mathf.Lerp(1f, SkateGrip, charge);
-        }
-    }
+			// Quantised so small changes do not recalculate stats every step.
+			// Charge reaching zero or full always applies.
+			if (charge != appliedCharge)
+			{
+				if (charge <= 0f || charge >= 1f || Mathf.Abs(charge - appliedCharge) >= RecalculateStep)
+				{
+					appliedCharge = charge;
+					body.RecalculateStats();
+				}
+			}
+		}
+
+		// On the authoritative copy this is the motor's own velocity. Elsewhere the body has no velocity to
+		// read, so it follows the position change since the last step.
+		private float MeasureTravel(float deltaTime, out bool grounded)
+		{
+			Vector3 current = transform.position;
+			float measured = positionSampled && deltaTime > 0f
+				? Vector3.ProjectOnPlane(current - previousPosition, Vector3.up).magnitude / deltaTime
+				: 0f;
+
+			previousPosition = current;
+			positionSampled = true;
+
+			if (!Util.HasEffectiveAuthority(gameObject))
+			{
+				// Non-authority copies cannot see footing, so they treat the body as grounded.
+				grounded = true;
+				return measured;
+			}
+
+			grounded = motor && motor.isGrounded;
+			return Vector3.ProjectOnPlane(motor ? motor.velocity : Vector3.zero, Vector3.up).magnitude;
+		}
+
+		// One fixed step of the turn the skater has asked for on the ground: the speed is kept, only the
+		// heading it carries is allowed to come round.
+		private void Carve(float deltaTime)
+		{
+			if (charge <= 0f || deltaTime <= 0f || !motor || !motor.isGrounded ||
+				!Util.HasEffectiveAuthority(gameObject))
+			{
+				heldSpeed = 0f;
+				return;
+			}
+
+			Vector3 intent = Vector3.ProjectOnPlane(motor.moveDirection, Vector3.up);
+
+			if (intent.sqrMagnitude < 0.0001f)
+			{
+				heldSpeed = 0f;
+				return;
+			}
+
+			Vector3 velocity = motor.velocity;
+			Vector3 planar = new Vector3(velocity.x, 0f, velocity.z);
+			float speed = planar.magnitude;
+
+			// Standing still there is no heading to carve. External overspeed is being carried, not
+			// steered, so it is left alone entirely.
+			if (speed < MinimumTravelSpeed || speed > body.moveSpeed * ExternalSpeedMargin)
+			{
+				heldSpeed = 0f;
+				return;
+			}
+
+			float forwardSpeed = body.moveSpeed * Mathf.Clamp01(intent.magnitude);
+			// The speed from the last carve is kept up to the input-limited move speed, so turning
+			// does not lose speed to the motor's friction.
+			float reference = Mathf.Max(speed, Mathf.Min(heldSpeed, forwardSpeed));
+			Vector3 target = planar / speed * reference;
+
+			// The turn per step is capped at 540 degrees per second times the charge. Example: at
+			// half charge over a 0.02s step, that is 5.4 degrees.
+			float turned = Mathf.Clamp(Vector3.SignedAngle(planar, intent, Vector3.up),
+				-CarveTurnRate * charge * deltaTime, CarveTurnRate * charge * deltaTime);
+
+			Vector3 carved = Quaternion.AngleAxis(turned, Vector3.up) * target;
+			motor.velocity = new Vector3(carved.x, velocity.y, carved.z);
+			heldSpeed = reference;
+		}
+
+		private void AllowEveryDirection(bool allowed)
+		{
+			if (!body)
+				return;
+
+			// A const flag, so enabling and disabling always touch the same bit.
+			const CharacterBody.BodyFlags unrestricted = CharacterBody.BodyFlags.SprintAnyDirection;
+
+			if (allowed)
+			{
+				body.bodyFlags |= unrestricted;
+			}
+			else
+			{
+				body.bodyFlags &= ~unrestricted;
+			}
+		}
+
+		private static void AddSkatingSpeed(On.RoR2.CharacterBody.orig_RecalculateStats original,
+			CharacterBody self)
+		{
+			original.Invoke(self);
+
+			if (active <= 0 || !self)
+				return;
+
+			SukunaBladeSkating skating = self.GetComponent<SukunaBladeSkating>();
+
+			if (!skating || skating.charge <= 0f)
+				return;
+
+			float charge = skating.charge;
+
+			float forwardMultiplier = Mathf.Max(1f, self.sprintingSpeedMultiplier);
+
+			// Charge from 0 to 0.2 ramps toward the sprint multiplier. From 0.2 to 1 it ramps to
+			// 1.9 times that. Example: sprint 1.45 at full charge gives 2.755.
+			float speedMultiplier = charge < FootingCharge
+				? Mathf.Lerp(1f, forwardMultiplier, charge / FootingCharge)
+				: Mathf.Lerp(forwardMultiplier, forwardMultiplier * SkateSpeedScale,
+					(charge - FootingCharge) / 0.8f);
+
+			// A sprinting body already carries the sprint multiplier in its move speed.
+			float appliedMultiplier = self.isSprinting ? forwardMultiplier : 1f;
+
+			// Never below 1, so skating never slows a body.
+			float speedScale = Mathf.Max(1f, speedMultiplier / appliedMultiplier);
+
+			self.moveSpeed *= speedScale;
+			// Grip drops to 0.45 at full charge, so the top speed is reached more slowly and the
+			// body slides more.
+			self.acceleration *= speedScale * Mathf.Lerp(1f, SkateGrip, charge);
+		}
+
+		/// <summary>
+		/// It starts at -1 so the first step always differs and applies its stats.
+		/// </summary>
+		private float appliedCharge = -1f;
+	}
 }

@@ -1,42 +1,38 @@
 using RoR2;
-using static GojoSatoruMod.Plugin;
+using UnityEngine;
 
 namespace GojoSatoruMod.Components
 {
-    // Sukuna standing inside his own active Malevolent Shrine deals more damage and grows his attacks.
-    internal static class SukunaDomainBoost
-    {
-        internal const float DamageMultiplier = 1.25f;
-        internal const float SizeMultiplier = 1.25f;
-        private const float BoostRadius = 35f;
+	internal static class SukunaDomainBoost
+	{
+		internal const float DamageMultiplier = 1.25f;
+		internal const float SizeMultiplier = 1.25f;
 
-        /// <summary>
-        /// Returns false with no body, no shrine, or an inactive shrine. Otherwise the body's core
-        /// must be within 35 of the shrine centre.
-        /// </summary>
-        internal static bool IsOpen(CharacterBody body)
-        {
-            if (!body)
-            {
-                return false;
-            }
-            SukunaShrineController shrine = body.GetComponent<SukunaShrineController>();
-            if (!shrine || !shrine.IsActive)
-            {
-                return false;
-            }
-            // Comparing squared lengths avoids a square root.
-            return (body.corePosition - shrine.Center).sqrMagnitude <= BoostRadius * BoostRadius;
-        }
+		// The boost applies only while the body stands inside its own active shrine.
+		internal static bool IsOpen(CharacterBody body)
+		{
+			if (!body)
+				return false;
 
-        internal static float DamageFactor(CharacterBody body)
-        {
-            return IsOpen(body) ? DamageMultiplier : 1f;
-        }
+			SukunaShrineController shrine = body.GetComponent<SukunaShrineController>();
 
-        internal static float SizeFactor(CharacterBody body)
-        {
-            return IsOpen(body) ? SizeMultiplier : 1f;
-        }
-    }
+			if (!shrine || !shrine.IsActive)
+				return false;
+
+			float radius = shrine.CurrentRadius;
+			// Distance is measured from the core position to the center, squared to skip a root.
+			// The edge of the radius counts as inside.
+			return (body.corePosition - shrine.Center).sqrMagnitude <= radius * radius;
+		}
+
+		internal static float DamageFactor(CharacterBody body)
+		{
+			return IsOpen(body) ? DamageMultiplier : 1f;
+		}
+
+		internal static float SizeFactor(CharacterBody body)
+		{
+			return IsOpen(body) ? SizeMultiplier : 1f;
+		}
+	}
 }

@@ -166,7 +166,7 @@ namespace GojoSatoruMod.Components
         private void FollowOutfit()
         {
             // Bodies without a Sukuna form keep whatever skin they have.
-            if (form == SukunaFormKind.None) return;
+            if (form == SukunaFormKind.Classic) return;
 
             if (body.healthComponent == null || !body.healthComponent.alive) return;
 

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using EntityStates;
 using GojoSatoruMod.Content;
 using GojoSatoruMod.States;
@@ -13,11 +14,11 @@ namespace GojoSatoruMod.Components
     /// The shrine domain: stands a field for a paid duration, cleaves every enemy
     /// inside at the rank's cadence and draws the cuts, then may be held on upkeep.
     /// </summary>
-    internal sealed class SukunaShrineController : MonoBehaviour, IDomainClosable
+    internal sealed class SukunaShrineController : MonoBehaviour, IDomainClosable, IDomainGrowable
     {
         /// <summary>
         /// Field radius in world units; StillInside compares squared distance against 35 × 35 =
-        /// 1225.
+        /// 1225 until the domain grows (CurrentRadius = Radius × scale).
         /// </summary>
         internal const float Radius = 35f;
         internal const float Duration = 12f;
@@ -64,6 +65,7 @@ namespace GojoSatoruMod.Components
         private CharacterBody body;
         private GenericSkill domainSkill;
         private RuntimeMalevolentShrineVisual visual;
+        float scale = 1f;
 
         // <summary>Room address, settled on the first frame the field stands.</summary>
         private DomainRegistry.Room registryRoom;
@@ -128,6 +130,7 @@ namespace GojoSatoruMod.Components
         }
 
         internal bool IsActive => DomainStanding;
+        internal float CurrentRadius => Radius * scale;
         /// <summary>
         /// The field stands while paid time is left or while upkeep holds it.
         /// </summary>
@@ -288,8 +291,27 @@ namespace GojoSatoruMod.Components
             JujutsuFxShake.Domain(center, Radius);
             ReportLedger();
 
+            scale = 1f;
+            grewReported = false;
             // The room reads the centre through the lambda each time it is asked.
-            registryRoom = DomainRegistry.Open(this, body, () => center, () => Radius, true);
+            registryRoom = DomainRegistry.Open(this, body, () => center, () => CurrentRadius, mineOnly: true,
+                wallEnabled: false, tether: GojoSatoruMod.Content.SukunaAssets.Crimson);
+        }
+
+        bool grewReported;
+        public void DomainGrow(float newScale) {
+            // Growth only ever enlarges; smaller or equal scales are ignored.
+            if (newScale <= scale || !DomainStanding) return;
+            scale = newScale;
+            if (visual) visual.Grow(CurrentRadius);
+            // Forcing a rescan picks up enemies inside the larger radius on the next cleave.
+            framesSinceScan = scanEvery;
+            if (!grewReported) {
+                grewReported = true;
+                Plugin.Log?.LogInfo("domain pooling: Malevolent Shrine grew scale=" + scale.ToString("0.00", CultureInfo.InvariantCulture)
+                    + " radius=" + CurrentRadius.ToString("0.0", CultureInfo.InvariantCulture)
+                    + " stood=" + stoodSeconds.ToString("0.00", CultureInfo.InvariantCulture) + "s walls=false");
+            }
         }
 
         private void ReportLedger()
@@ -503,7 +525,7 @@ namespace GojoSatoruMod.Components
             framesSinceScan = 0;
             scanned.Clear();
             caught.Clear();
-            int scannedCount = GojoDamageUtility.OverlapEnemiesNonAlloc(center, Radius, out Collider[] scanHits);
+            int scannedCount = GojoDamageUtility.OverlapEnemiesNonAlloc(center, CurrentRadius, out Collider[] scanHits);
             TeamIndex scanTeam = GetTeam();
             for (int i = 0; i < scannedCount; i++)
             {
@@ -519,7 +541,7 @@ namespace GojoSatoruMod.Components
         private bool StillInside(HealthComponent health)
         {
             CharacterBody victimBody = health.body;
-            return victimBody && (victimBody.corePosition - center).sqrMagnitude <= Radius * Radius;
+            return victimBody && (victimBody.corePosition - center).sqrMagnitude <= CurrentRadius * CurrentRadius;
         }
 
         /// <summary>
@@ -570,8 +592,8 @@ namespace GojoSatoruMod.Components
         {
             for (int i = 0; i < ambientCount; i++)
             {
-                // Centres fall within 33.6 of the centre, inside the 35 radius.
-                Vector3 mid = center + UnityEngine.Random.insideUnitSphere * 33.6f;
+                // Centres fall within 96% of the current radius (33.6 of the unscaled 35).
+                Vector3 mid = center + UnityEngine.Random.insideUnitSphere * (CurrentRadius * 0.96f);
                 if (i < ambientNear && caught.Count > 0)
                 {
                     // A dead or bodiless pick keeps the field-wide point.

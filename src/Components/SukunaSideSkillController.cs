@@ -10,7 +10,7 @@ namespace GojoSatoruMod.Components
     /// Sukuna's side skills on their own keys. A brief press of
     /// <see cref="JujutsuConfig.SideSkill1Key" /> fires one dismantle on release;
     /// held past <see cref="DismantleHoldThreshold"/> it keeps firing while held.
-    /// Cleave fires on its key's press, and the domain key first asks a standing
+    /// Cleave is the secondary slot's skill, and the domain key first asks a standing
     /// domain to let go.
     /// </summary>
     internal sealed class SukunaSideSkillController : MonoBehaviour
@@ -55,6 +55,8 @@ namespace GojoSatoruMod.Components
         private void Start()
         {
             bodyMachine = EntityStateMachine.FindByCustomName(gameObject, "Body");
+            // Cleave falls back to the secondary slot; the other two slots are found by skill name.
+            if (!cleaveSkill) { SkillLocator locator = GetComponent<SkillLocator>(); cleaveSkill = locator ? locator.secondary : null; }
 
             GenericSkill[] skills = GetComponents<GenericSkill>();
             for (int i = 0; i < skills.Length; i++)
@@ -153,10 +155,8 @@ namespace GojoSatoruMod.Components
                 return;
             }
 
-            bool dismantleHeld = JujutsuInput.GetKey(JujutsuConfig.SideSkill1Key.Value);
-            bool cleaveHeld = JujutsuInput.GetKey(JujutsuConfig.SideSkill2Key.Value);
-            CleaveHeld = cleaveHeld;
-            bool domainHeld = JujutsuInput.GetKey(JujutsuConfig.DomainKey.Value);
+            bool dismantleHeld = JujutsuInput.GetKey(JujutsuConfig.SideSkill1Key);
+            bool domainHeld = JujutsuInput.GetKey(JujutsuConfig.DomainKey);
 
             // Dismantle: a brief tap fires one punch on release. Holding the
             // key past DismantleHoldThreshold keeps firing while it is held.
@@ -191,12 +191,6 @@ namespace GojoSatoruMod.Components
                 dismantleBursting = false;
             }
 
-            // Cleave fires on the press of its own key.
-            if (cleaveHeld && !previousCleaveHeld && BodyFree)
-            {
-                cleaveSkill?.ExecuteIfReady();
-            }
-
             // Request comes before BodyFree, so a standing domain can be let go even while the
             // body is busy; a cast follows only if no domain took the press.
             if (domainHeld && !previousDomainHeld
@@ -207,7 +201,6 @@ namespace GojoSatoruMod.Components
 
             DismantleHeld = dismantleHeld;
             previousDismantleHeld = dismantleHeld;
-            previousCleaveHeld = cleaveHeld;
             previousDomainHeld = domainHeld;
         }
     }

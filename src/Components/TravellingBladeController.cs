@@ -1,93 +1,100 @@
-using GojoSatoruMod.States;
-using RoR2;
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 using UnityEngine.Networking;
+using RoR2;
+using GojoSatoruMod.States;
 
 namespace GojoSatoruMod.Components
 {
     /// <summary>
-    /// Owns travelling hitboxes: delayed blasts and the world-cleaving slash. It lives on its own host
-    /// GameObject rather than on the attacker, so nothing on the attacker is touched when a blade is spawned
-    /// beside him. The blade advances by a per-tick position delta, so every victim in the swept path takes
-    /// the hit once.
+    /// Server-side host for blade damage that is spread over time.
+    /// <para>
+    /// A sweep moves one capsule segment along the path from start to end at a fixed speed. Each fixed
+    /// update damages the stretch covered in that step, and a shared victim set makes sure every target
+    /// is hit at most once over the whole sweep. A domain wall on the path ends the sweep where it is struck.
+    /// </para>
+    /// <para>
+    /// A delayed sphere waits for the given delay and then fires a single adaptive burst at its centre.
+    /// </para>
     /// </summary>
     internal sealed class TravellingBladeController : MonoBehaviour
     {
-        GameObject attacker;
-        TeamIndex ownerTeam;
-        float damage;
-        Vector3 force;
-        bool crit;
-        float procCoefficient;
-        DamageTypeCombo damageType;
+        private const float WallMargin = 0.3f;
+        private static bool wallLogged;
 
-        // Sweep: a capsule that travels start→end through the current position at `speed`, de-duplicated so a
-        // blade swings through a whole enemy rather than stopping at its outline. Sphere: a blast held at
-        // `centre` for `delay`, then fired once and destroyed.
-        bool isSweep;
-        Vector3 start, direction;
-        float totalDistance, speed, travelled, radius;
-        HashSet<HealthComponent> victims;
-        Vector3 centre;
-        float delay, age;
-        bool adaptive = true;
+        private GameObject attacker;
+        private TeamIndex ownerTeam;
+        private float damage;
+        private Vector3 force;
+        private bool crit;
+        private float procCoefficient;
+        private DamageTypeCombo damageType;
+        private bool adaptive = true;
 
-        /// <summary>Spawns a world-cleaving slash that sweeps from <paramref name="start"/> to <paramref name="end"/>.</summary>
+        private bool isSweep;
+        private Vector3 start;
+        private Vector3 direction;
+        private float totalDistance;
+        private float speed;
+        private float travelled;
+        private float radius;
+        private HashSet<HealthComponent> victims;
+
+        private Vector3 centre;
+        private float delay;
+        private float age;
+
         internal static void Sweep(GameObject attacker, TeamIndex ownerTeam, Vector3 start, Vector3 end, float radius, float speed,
-                                   float damage, Vector3 force, bool crit, float procCoefficient, DamageTypeCombo damageType)
+                                    float damage, Vector3 force, bool crit, float procCoefficient, DamageTypeCombo damageType)
         {
-            // Damage is host-only; on a client this returns without spawning anything.
+            // Damage is only dealt on the server; on clients both entry points do nothing.
             if (!NetworkServer.active) return;
 
             Vector3 span = end - start;
-            float length = span.magnitude;
-            // A near-zero span cannot be normalised, so it fires as one capsule at once.
-            if (length < 0.01f)
+            float total = span.magnitude;
+            // Below 0.01 m the direction would be unstable to normalise, so a single capsule is
+            // fired instead of a host.
+            if (total < 0.01f)
             {
+                // A leg with no distance in it is the same as the point it lands on; say it once, directly.
                 JujutsuDamageUtility.FireCapsule(attacker, ownerTeam, start, end, radius, damage, force, crit, procCoefficient, damageType);
                 return;
             }
 
-            var blade = CreateHost(start);
-            blade.isSweep = true;
-            blade.attacker = attacker;
-            blade.ownerTeam = ownerTeam;
-            blade.damage = damage;
-            blade.force = force;
-            blade.crit = crit;
-            blade.procCoefficient = procCoefficient;
-            blade.damageType = damageType;
-            blade.start = start;
-            // Unit direction; the length is stored apart so each tick can clamp to the end.
-            blade.direction = span / length;
-            blade.totalDistance = length;
-            // Floors: speed at least 1 so the blade always finishes, radius at least 0.1.
-            blade.speed = Mathf.Max(1f, speed);
-            blade.radius = Mathf.Max(0.1f, radius);
-            // One set for the whole sweep, passed to every segment, so an enemy spanning several
-            // ticks is hit once.
-            blade.victims = new HashSet<HealthComponent>();
+            TravellingBladeController host = CreateHost(start);
+            host.isSweep = true;
+            host.attacker = attacker;
+            host.ownerTeam = ownerTeam;
+            host.damage = damage;
+            host.force = force;
+            host.crit = crit;
+            host.procCoefficient = procCoefficient;
+            host.damageType = damageType;
+            host.start = start;
+            host.direction = span / total;
+            host.totalDistance = total;
+            // Speed is floored at 1 so a zero or negative value cannot stall the sweep forever.
+            host.speed = Mathf.Max(1f, speed);
+            // The radius is floored so that a zero or negative value still gives a usable capsule
+            // or sphere.
+            host.radius = Mathf.Max(0.1f, radius);
+            host.victims = new HashSet<HealthComponent>();
         }
 
-        /// <summary>
-        /// Holds a blast at <paramref name="centre"/> for <paramref name="delay"/> seconds before it fires.
-        /// A zero delay fires immediately.
-        /// </summary>
         internal static void DelayedSphere(GameObject attacker, TeamIndex ownerTeam, Vector3 centre, float radius, float delay,
-                                           float damage, Vector3 force, bool crit, float procCoefficient, DamageTypeCombo damageType,
-                                           bool adaptive = true)
+                                            float damage, Vector3 force, bool crit, float procCoefficient, DamageTypeCombo damageType,
+                                            bool adaptive = true)
         {
             if (!NetworkServer.active) return;
-
-            // A non-positive delay fires now and spawns no host.
+            // No delay is just the burst itself.
             if (delay <= 0f)
             {
                 JujutsuDamageUtility.FireAdaptiveSphere(attacker, ownerTeam, centre, radius, damage, force, crit, procCoefficient, damageType, adaptive: adaptive);
                 return;
             }
 
-            var host = CreateHost(centre);
+            TravellingBladeController host = CreateHost(centre);
             host.isSweep = false;
             host.attacker = attacker;
             host.ownerTeam = ownerTeam;
@@ -102,45 +109,70 @@ namespace GojoSatoruMod.Components
             host.adaptive = adaptive;
         }
 
-        /// <summary>
-        /// Callers set the fields right after this; no FixedUpdate runs in between.
-        /// </summary>
-        static TravellingBladeController CreateHost(Vector3 position)
-            => new GameObject("SukunaTravellingBlade") { transform = { position = position } }.AddComponent<TravellingBladeController>();
-
-        void FixedUpdate()
+        private static TravellingBladeController CreateHost(Vector3 position)
         {
-            // If the attacker is gone, the blade or pending blast vanishes without dealing damage.
-            if (!attacker)
-            {
-                UnityEngine.Object.Destroy(this.gameObject);
-                return;
-            }
-
-            if (isSweep) AdvanceSweep();
-            else
-            {
-                age += Time.fixedDeltaTime;
-                // Fires on the first tick where age reaches delay, so the delay rounds up to whole
-                // ticks: 0.05 s at 0.02 s steps fires at 0.06 s.
-                if (age < delay) return;
-                JujutsuDamageUtility.FireAdaptiveSphere(attacker, ownerTeam, centre, radius, damage, force, crit, procCoefficient, damageType, adaptive: adaptive);
-                UnityEngine.Object.Destroy(this.gameObject);
-            }
+            return new GameObject("SukunaTravellingBlade") { transform = { position = position } }
+                .AddComponent<TravellingBladeController>();
         }
 
-        void AdvanceSweep()
+        private void FixedUpdate()
         {
-            // Clamping stops the sweep exactly at its end: 10 units at 40 per second with 0.02 s
-            // ticks takes 12 steps of 0.8 and a last of 0.4.
-            float target = Mathf.Min(travelled + speed * Time.fixedDeltaTime, totalDistance);
-            // Each segment starts where the last ended, leaving no gaps.
+            // A missing attacker ends either mode at once without dealing damage.
+            if (!attacker) { Destroy(gameObject); return; }
+
+            if (isSweep) { AdvanceSweep(); return; }
+
+            age += Time.fixedDeltaTime;
+            // The burst fires on the first fixed update at which the accumulated age reaches the
+            // delay, so it may land up to one step late.
+            if (age < delay) return;
+            JujutsuDamageUtility.FireAdaptiveSphere(attacker, ownerTeam, centre, radius, damage, force, crit, procCoefficient, damageType, adaptive: adaptive);
+            Destroy(gameObject);
+        }
+
+        private void AdvanceSweep()
+        {
+            // Clamped to the path length, so the last step ends exactly at the end point. Example:
+            // speed 40 at a 0.02 s step covers 0.8 m per update.
+            float to = Mathf.Min(travelled + speed * Time.fixedDeltaTime, totalDistance);
             Vector3 from = start + direction * travelled;
-            Vector3 to = start + direction * target;
-            transform.position = to;
-            JujutsuDamageUtility.FireCapsuleSegment(attacker, ownerTeam, from, to, radius, damage, force, crit, procCoefficient, damageType, victims);
-            travelled = target;
-            if (travelled >= totalDistance) UnityEngine.Object.Destroy(this.gameObject);
+            Vector3 next = start + direction * to;
+
+            // A wall ends the leg where it is struck.
+            bool walled = DomainBarrier.FirstWall(from, next, WallMargin, out Vector3 struck, out DomainRegistry.Room room);
+            if (walled) next = struck;
+
+            transform.position = next;
+            // The same list every pulse the leg spends, so a body cannot be offered a swing more than once.
+            JujutsuDamageUtility.FireCapsuleSegment(attacker, ownerTeam, from, next, radius, damage, force, crit,
+                                                    procCoefficient, damageType, victims);
+            // On a wall hit travelled still takes the unclamped step value, so the logged distance
+            // can go past the struck point.
+            travelled = to;
+
+            if (walled)
+            {
+                StruckWall(room, struck);
+                Destroy(gameObject);
+                return;
+            }
+            // Without this the host would keep firing empty capsules at the end point every
+            // update.
+            if (travelled >= totalDistance) Destroy(gameObject);
+        }
+
+        private void StruckWall(DomainRegistry.Room room, Vector3 at)
+        {
+            // The static flag is shared by all hosts, so only the first wall stop in the process
+            // is logged; Touch still runs every time.
+            if (!wallLogged)
+            {
+                wallLogged = true;
+                Plugin.Log.LogInfo("blade: first sweep stopped by a domain wall room="
+                    + (room != null && room.Caster ? room.Caster.GetDisplayName() : "none")
+                    + " travelled=" + travelled.ToString("F1", CultureInfo.InvariantCulture) + "m");
+            }
+            DomainBarrier.Touch(room, at);
         }
     }
 }

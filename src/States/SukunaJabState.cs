@@ -1,3 +1,4 @@
+using EntityStates;
 using GojoSatoruMod.Components;
 using GojoSatoruMod.Content;
 using GojoSatoruMod.Visuals;
@@ -8,14 +9,19 @@ using static GojoSatoruMod.States.GojoStateUtils;
 namespace GojoSatoruMod.States
 {
     /// <summary>
-    /// One punch of the four-step combo. The step comes from SukunaSideSkillController, and step 3
-    /// is the finisher that also throws a flying slash.
+    /// Sukuna's melee chain: three blows of growing reach and weight, then a finisher that also throws a
+    /// travelling slash down the aim line. The step comes from the body's <see cref="SukunaSideSkillController"/>.
     /// </summary>
-    public sealed class SukunaJabState : EntityStates.BaseSkillState
+    public sealed class SukunaJabState : BaseSkillState
     {
+        // Reach tuned for the chonky katana and heavier blows.
+        private const float ReachBase = 1.35f;
         /// <summary>
-        /// Damage coefficients are multiplied by damageStat when the hit fires.
+        /// Each later step reaches further: step 0 centres the blow 1.35 m ahead, step 3 at 1.35 +
+        /// 3 × 0.12 = 1.71 m.
         /// </summary>
+        private const float ReachPerStep = 0.12f;
+        // Damage coefficients for each step of the chain.
         internal const float FirstDamage = 2f;
         internal const float SecondDamage = 2.2f;
         internal const float ThirdDamage = 2.6f;
@@ -26,56 +32,69 @@ namespace GojoSatoruMod.States
         internal const float RestoreMultiplier = 1f;
         internal const float ThirdRestoreMultiplier = 1.2f;
         internal const float FinisherRestoreMultiplier = 0.9f;
-        internal static float RestorePerHit
-        {
-            get { return 9f; }
-        }
-        internal static float RestorePerFinisher
-        {
-            get { return 12.599999f; }
-        }
-
+        /// <summary>
+        /// 9 × 1 = 9 energy for the opening and second blows; step 2 restores 10.8 outright, which
+        /// equals 9 × ThirdRestoreMultiplier.
+        /// </summary>
+        internal static float RestorePerHit => 9f * RestoreMultiplier;
+        /// <summary>
+        /// 14 × 0.9 = 12.6 energy when the finisher connects.
+        /// </summary>
+        internal static float RestorePerFinisher => 14f * FinisherRestoreMultiplier;
         private float duration;
         private Vector3 aimDirection;
         private bool attacked;
         private bool rightHand;
+
+        /// <summary>This bout's place in the chain (0 fresh, 1–3 mid-chain) — resolved in <see cref="OnEnter"/>
+        /// from the body's <see cref="SukunaSideSkillController"/>.</summary>
         private int comboStep;
-        private float hitFrame;
-        private float damageCoefficient;
-        private float hitRadius;
-        private float hitForce;
-        private float lungeDistance;
-        private float energyRestored;
+        // Per-step tuning, resolved in OnEnter: the blow comes down that far into the (attack-speed
+        // shortened) swing, lands for the listed multiple of damage, pushes harder, carries past the
+        // target, and restores Cursed Energy at its own rate.
+        private float hitFrame, damageCoefficient, hitRadius, hitForce, lungeDistance, energyRestored;
+
+        /// <summary>The clear at the end of the chain — one deliberate blow instead of another flick.</summary>
         private bool finisher;
+
+        /// <summary>The Heian form follows each blow with a second, lower cut.</summary>
+        private bool heian;
+
+        /// <summary>Second, weaker stroke of the low-stance cut — the blow passes under the target.</summary>
+        private bool lowerPending;
+        private float lowerDueAt;
+        private Vector3 lowerOffset;
+        private const float LowerStrikeWeight = 0.10f;
 
         public override void OnEnter()
         {
             base.OnEnter();
-
-            SukunaSideSkillController side = characterBody.GetComponent<SukunaSideSkillController>();
-            // Without the side controller every jab uses step 0, so the combo never advances.
-            comboStep = side ? side.ConsumeNextPunchStep() : 0;
+            SukunaSideSkillController sideSkillController = characterBody.GetComponent<SukunaSideSkillController>();
+            // Consuming the step advances the controller's chain, so each entry takes the next
+            // step; with no controller every swing is the opening blow.
+            comboStep = sideSkillController ? sideSkillController.ConsumeNextPunchStep() : 0;
+            // Must run before the attack-speed division below, since it writes the base duration
+            // that division shortens.
             ConfigureComboStep();
-            // This must run after ConfigureComboStep, which overwrites duration. The 0.1 floor
-            // guards the division: at attack speed 2 the 1.2 s first punch lasts 0.6 s, and at 0
-            // it lasts 12 s.
+            heian = GojoSatoruMod.Components.SukunaForm.Of(characterBody) == GojoSatoruMod.Components.SukunaFormKind.Heian;
+            // The floor of 0.1 caps the speed-up at tenfold and guards against a zero or negative
+            // attack speed; at attack speed 2 the 1.2 s opener takes 0.6 s.
             duration /= Mathf.Max(0.1f, attackSpeedStat);
             aimDirection = GetAimRay().direction.normalized;
-
             characterBody.SetAimTimer(duration + 0.25f);
+
+            // Face the aim while slashing; the yaw stands until the next entry turns it again.
             if (characterDirection)
             {
                 Vector3 flat = Vector3.ProjectOnPlane(aimDirection, Vector3.up).normalized;
-                // When aiming almost straight up or down the flattened vector is near zero, so
-                // facing is left unchanged.
-                if (flat.sqrMagnitude > 0.01f)
-                {
-                    characterDirection.forward = flat;
-                }
+                // A near-vertical aim flattens to almost nothing, so the facing is left as it was
+                // rather than set to a degenerate vector.
+                if (flat.sqrMagnitude > 0.01f) characterDirection.forward = flat;
             }
 
-            // Steps 1 and 3 use the right hand; steps 0 and 2 use the left.
-            rightHand = (comboStep & 1) != 0;
+            // Odd steps swing with the right hand, even steps with the left, which also mirrors
+            // the swing arc.
+            rightHand = (comboStep % 2) != 0;
             JujutsuSfxAssets.PlayMeleeLight(characterBody.corePosition);
             GojoModelAnimator.Find(characterBody)?.TriggerPunch(rightHand, duration, comboStep, hitFrame, true);
         }
@@ -83,65 +102,98 @@ namespace GojoSatoruMod.States
         public override void FixedUpdate()
         {
             base.FixedUpdate();
-            SlowMovementDuringAttack(characterMotor, isAuthority, 0.7f);
+            GojoStateUtils.SlowMovementDuringAttack(characterMotor, isAuthority, 0.7f);
+
+            // Each step is the body travelling along the strike, landing as the blow connects.
             ApplyLunge();
 
-            // The hit fires once, at hitFrame of the scaled duration. For example, step 2 at speed
-            // 1 hits at 1.44 × 0.4 = 0.576 s.
+            // hitFrame is a fraction of the shortened duration, so the blow lands at the same
+            // point in the swing at any attack speed.
             if (!attacked && fixedAge >= duration * hitFrame)
             {
                 attacked = true;
-                Vector3 aim = Vector3.ProjectOnPlane(aimDirection, Vector3.up).normalized;
-                // Fall back to body forward when the aim is vertical and flattens to nothing.
-                if (aim.sqrMagnitude < 0.01f)
-                {
-                    aim = characterBody.transform.forward;
-                }
-                // Reach grows with the step: 1.35 at step 0, up to 1.71 at step 3.
-                Vector3 centre = characterBody.corePosition + aim * (1.35f + comboStep * 0.12f);
+                Vector3 horizontalAim = Vector3.ProjectOnPlane(aimDirection, Vector3.up).normalized;
+                // Falls back to the body's forward when aiming straight up or down, so the hit
+                // centre never collapses onto the body.
+                if (horizontalAim.sqrMagnitude < 0.01f) horizontalAim = characterBody.transform.forward;
+                Vector3 center = characterBody.corePosition + (horizontalAim * (ReachBase + (comboStep * ReachPerStep)));
 
-                // The swing visual plays on every instance; only the authority deals damage.
-                ShowSwing(centre, aim);
+                ShowSwing(center, horizontalAim);
                 if (isAuthority)
                 {
-                    int hits = GojoMeleeAttackUtility.Fire(
-                        gameObject,
-                        characterBody,
-                        GetTeam(),
-                        centre,
-                        hitRadius,
-                        damageStat * damageCoefficient,
-                        aim * hitForce,
-                        RollCrit(),
-                        DamageTypeCombo.GenericPrimary);
-                    // Energy, hit-stop and voice happen only when something was struck.
-                    if (hits > 0)
+                    // Only the authority rolls and fires the hit, so damage is dealt once, not
+                    // once per client.
+                    var blackFlash = BlackFlash.Roll(1f, characterBody);
+                    if (GojoMeleeAttackUtility.Fire(gameObject, characterBody, GetTeam(), center, hitRadius,
+                            damageStat * damageCoefficient * blackFlash.Multiplier,
+                            horizontalAim * hitForce,
+                            RollCrit() || blackFlash.Landed,
+                            DamageTypeCombo.GenericPrimary,
+                            blackFlash.ProcMask) > 0)
                     {
-                        JujutsuSfxAssets.PlayMeleeHeavy(centre);
-                        JujutsuImpact.Strike(centre, aim, SukunaAssets.Crimson, Mathf.Max(hitRadius, JujutsuFxScale.Of(characterBody, 1.4f)), JujutsuFxScale.Weight(damageCoefficient), true, true);
-                        if (finisher)
-                        {
-                            JujutsuFxHitStop.Hold(characterBody, 0.055f);
-                        }
+                        if (blackFlash.Landed) BlackFlash.Strike(characterBody, center, "Sukuna");
+                        JujutsuSfxAssets.PlayMeleeHeavy(center);
+                        // One impact for the whole strike.
+                        JujutsuImpact.Strike(center, horizontalAim, SukunaAssets.Crimson,
+                            Mathf.Max(hitRadius, JujutsuFxScale.Of(characterBody, 1.4f)),
+                            JujutsuFxScale.Weight(damageCoefficient), true, true);
+                        // The finisher carries the weight of the string it closes.
+                        if (finisher) JujutsuFxHitStop.Hold(characterBody, 0.055f);
+                        // Energy is restored only when at least one target was struck.
                         characterBody.GetComponent<CursedEnergyController>()?.RestoreFromMelee(energyRestored);
-                        SukunaAssets.TryPlayVoice(characterBody.corePosition, 0.08f, SukunaAssets.LaughSound, SukunaAssets.Laugh2Sound, SukunaAssets.Voice3Sound);
+                        SukunaAssets.TryPlayVoice(characterBody.corePosition, 0.08f,
+                            SukunaAssets.LaughSound, SukunaAssets.Laugh2Sound, SukunaAssets.Voice3Sound);
+                    }
+                    // Queued whether or not the high blow connected; it waits on the authority for
+                    // its delay to pass.
+                    if (heian)
+                    {
+                        // The heian low stance: the cut passes under its target too, a beat after the high blow.
+                        lowerPending = true;
+                        // Stored as a local-space offset so the low cut follows the body if it has
+                        // moved during the delay.
+                        lowerDueAt = fixedAge + 0.08f / Mathf.Max(0.1f, attackSpeedStat);
+                        lowerOffset = center - characterBody.corePosition;
                     }
                 }
 
-                // The finisher slash is thrown whether or not the punch connected.
-                if (finisher)
-                {
-                    ThrowFinisherSlash();
-                }
+                // Runs on every peer; the capsule damage and the effects inside are not gated on
+                // authority here.
+                if (finisher) ThrowFinisherSlash();
             }
 
-            // Only the authority ends the state.
+            // Only the authority ever sets lowerPending, so only it fires the low cut.
+            if (lowerPending && fixedAge >= lowerDueAt)
+            {
+                FireLowerBlow();
+            }
+
             if (fixedAge >= duration && isAuthority)
             {
                 outer.SetNextStateToMain();
             }
         }
 
+        /// <summary>Second stroke of the low stance: the katana sweeps under the target at reduced damage
+        /// and proc coefficient.</summary>
+        private void FireLowerBlow()
+        {
+            // Cleared first so neither a second tick nor OnExit can fire the same cut twice.
+            lowerPending = false;
+            // A dead or missing body deals no trailing cut.
+            if (!characterBody || (healthComponent && !healthComponent.alive)) return;
+            Vector3 center = characterBody.corePosition + lowerOffset;
+            if (GojoMeleeAttackUtility.Fire(gameObject, characterBody, GetTeam(), center, hitRadius,
+                    damageStat * damageCoefficient * 0.35f, Vector3.zero, RollCrit(),
+                    DamageTypeCombo.GenericPrimary, default(ProcChainMask), 0.35f) > 0)
+            {
+                JujutsuImpact.Strike(center, lowerOffset, SukunaAssets.Crimson,
+                    JujutsuFxScale.Of(characterBody, FinisherRestoreMultiplier), LowerStrikeWeight, cut: true,
+                    blastRing: false);
+            }
+        }
+
+        /// <summary>The chain's final cut throws a wave of searing edge down the line it was swung.</summary>
         private void ThrowFinisherSlash()
         {
             Vector3 aim = Vector3.ProjectOnPlane(aimDirection, Vector3.up).normalized;
@@ -183,6 +235,9 @@ namespace GojoSatoruMod.States
             JujutsuSfxAssets.PlaySlashVariant(2, start, 0.34f);
         }
 
+        /// <summary>One blurred sweep of the katana, edge-forward, across the strike.
+        /// Swings from the shoulders — a clean horizontal arc at every reach — lifting on the finisher,
+        /// and mirrored per hand.</summary>
         private void ShowSwing(Vector3 centre, Vector3 aim)
         {
             float side;
@@ -204,60 +259,40 @@ namespace GojoSatoruMod.States
             Vector3 lift = Quaternion.AngleAxis(side, aim) * perpendicular.normalized;
             SukunaFxKit.Swing(centre, aim, lift,
                 finisher ? SukunaAssets.Slash : SukunaAssets.Crimson,
-                JujutsuFxScale.Of(characterBody, ThirdRestoreMultiplier),
+                JujutsuFxScale.Of(characterBody, 1.2f),
                 finisher ? 0.55f : 0.34f, finisher ? 0.3f : 0.2f);
         }
 
-        /// <summary>
-        /// Any step other than 1–3, including negatives, gets the first-punch values. finisher is
-        /// reset first so only step 3 sets it.
-        /// </summary>
+        /// <summary>Per-chain tuning of the flurry's beats — see the field doc above.</summary>
         private void ConfigureComboStep()
         {
             finisher = false;
             switch (comboStep)
             {
                 case 1:
-                    duration = 1.28f;
-                    hitFrame = 0.36f;
-                    damageCoefficient = SecondDamage;
-                    hitRadius = 2.9f;
-                    hitForce = 1000f;
-                    lungeDistance = FinisherSlashDamage;
-                    energyRestored = RestorePerHit;
+                    duration = 1.28f; hitFrame = 0.36f; damageCoefficient = SecondDamage;
+                    hitRadius = 2.9f; hitForce = 1000f; lungeDistance = 0.6f; energyRestored = RestorePerHit;
                     break;
                 case 2:
-                    duration = 1.44f;
-                    hitFrame = 0.4f;
-                    damageCoefficient = ThirdDamage;
-                    hitRadius = 3.1f;
-                    hitForce = 1300f;
-                    lungeDistance = 0.7f;
-                    // This equals RestorePerHit × ThirdRestoreMultiplier: 9 × 1.2 = 10.8.
-                    energyRestored = 10.8f;
+                    duration = 1.44f; hitFrame = 0.40f; damageCoefficient = ThirdDamage;
+                    hitRadius = 3.1f; hitForce = 1300f; lungeDistance = 0.7f; energyRestored = 10.8f;
                     break;
-                case 3:
-                    duration = 1.92f;
-                    hitFrame = 0.45f;
-                    damageCoefficient = FinisherDamage;
-                    hitRadius = 3.9f;
-                    hitForce = 2600f;
-                    lungeDistance = 1.1f;
-                    energyRestored = RestorePerFinisher;
+                case 3: // the clear — the longest, heaviest step of the chain, with a slam of its own
+                    duration = 1.92f; hitFrame = 0.45f; damageCoefficient = FinisherDamage;
+                    hitRadius = 3.9f; hitForce = 2600f; lungeDistance = 1.10f; energyRestored = RestorePerFinisher;
                     finisher = true;
                     break;
-                default:
-                    duration = 1.2f;
-                    hitFrame = 0.33f;
-                    damageCoefficient = FirstDamage;
-                    hitRadius = 2.8f;
-                    hitForce = 900f;
-                    lungeDistance = 0.55f;
-                    energyRestored = RestorePerHit;
+                // Any step outside 1–3 lands here, so an unexpected value restarts the chain
+                // instead of leaving the tuning unset.
+                default: // opening blow (also the fallback for a lost step)
+                    duration = 1.2f; hitFrame = 0.33f; damageCoefficient = FirstDamage;
+                    hitRadius = 2.8f; hitForce = 900f; lungeDistance = 0.55f; energyRestored = RestorePerHit;
                     break;
             }
         }
 
+        /// <summary>The body commits to the blow: it glides a little further with each step (the finisher
+        /// the longest), arriving as the blow lands.</summary>
         private void ApplyLunge()
         {
             GlideIntoBlow(
@@ -269,11 +304,19 @@ namespace GojoSatoruMod.States
                 duration,
                 hitFrame);
         }
-        public override EntityStates.InterruptPriority GetMinimumInterruptPriority()
+
+        public override void OnExit()
         {
-            // Before the hit lands only PrioritySkill can interrupt. After it, anything can cancel
-            // the recovery.
-            return !attacked ? EntityStates.InterruptPriority.PrioritySkill : EntityStates.InterruptPriority.Any;
+            // The heian low stance is part of the swing (the swoop below the target is in flight).
+            if (lowerPending && isAuthority) FireLowerBlow();
+            base.OnExit();
+        }
+
+        public override InterruptPriority GetMinimumInterruptPriority()
+        {
+            // Holds priority until both the high blow and any pending low cut have landed, so
+            // lesser inputs cannot cut the swing short.
+            return attacked && !lowerPending ? InterruptPriority.Any : InterruptPriority.PrioritySkill;
         }
     }
 }

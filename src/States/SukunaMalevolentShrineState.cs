@@ -26,7 +26,7 @@ namespace GojoSatoruMod.States
         private bool gravitySuspended;
         private float nextGatherAt;
         private Vector3 lockedFacing;
-        private GojoFaceCamera faceCamera;
+        private DomainCast cutIn;
 
         /// <summary>
         /// Phase is clamped to 0–1 over CastDuration and stays at 1 through the settle.
@@ -96,10 +96,12 @@ namespace GojoSatoruMod.States
             LockMovement();
             BeginCall();
             Util.PlaySound("Play_brother_m2_lunarShard_fire", gameObject);
+            // The cut-in announces the domain for the length of the cast, in the shot of the current form.
+            cutIn = DomainCutIn.Announce(characterBody,
+                GojoSatoruMod.Components.SukunaFormController.Find(characterBody)?.WearsHeian == true
+                    ? DomainShots.SukunaHeian : DomainShots.Sukuna, CastDuration, isAuthority);
             if (isAuthority)
             {
-                // The camera is pushed only on the authority and released in OnExit.
-                faceCamera = GojoFaceCamera.Push(characterBody);
                 SukunaAssets.PlayDomain(characterBody.corePosition);
             }
         }
@@ -120,6 +122,7 @@ namespace GojoSatoruMod.States
             if (!activated && fixedAge >= ActivationTime)
             {
                 activated = true;
+                cutIn?.Seal();
                 // Activate takes damageStat as it stands at the moment of sealing.
                 characterBody.GetComponent<SukunaShrineController>()
                     ?.Activate(
@@ -255,11 +258,8 @@ namespace GojoSatoruMod.States
 
         public override void OnExit()
         {
-            if (faceCamera != null)
-            {
-                faceCamera.Release();
-                faceCamera = null;
-            }
+            cutIn?.Release();
+            cutIn = null;
             // This covers a cast interrupted between 0.65 s and 3 s: the shrine was raised but
             // never sealed.
             if (raised && !activated)

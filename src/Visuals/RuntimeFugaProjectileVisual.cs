@@ -1,7 +1,6 @@
 #nullable disable
 
 using System.Collections.Generic;
-using GojoSatoruMod.Abilities;
 using UnityEngine;
 using UnityEngine.Networking;
 

@@ -1,6 +1,5 @@
 #nullable disable
 
-using GojoSatoruMod.Abilities;
 using UnityEngine;
 using UnityEngine.Networking;
 

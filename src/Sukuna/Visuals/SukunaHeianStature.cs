@@ -122,33 +122,4 @@ namespace GojoSatoruMod.Sukuna.Visuals {
                 $"verts={plate.sharedMesh.vertexCount} facing={facing}");
         }
     }
-
-    internal static class SukunaModelBasis {
-        internal static bool Enabled => SukunaDataMirror.Enabled;
-
-        internal static Quaternion MirrorRotation(Quaternion value) => SukunaDataMirror.Mirror(value);
-
-        internal static Vector3 MirrorPosition(Vector3 value) => SukunaDataMirror.Mirror(value);
-
-        /// <summary>
-        /// Counts reflecting parents, excluding the container itself, and each one flips the sign,
-        /// so the container's X cancels an inherited mirror. One parent at (-1, 1, 1) gives -1,
-        /// which makes the container's net determinant positive again. With the data mirror off
-        /// this is always 1.
-        /// </summary>
-        internal static float ContainerXSign(Transform container) {
-            if (container == null || !Enabled)
-                return 1f;
-            var sign = 1f;
-            for (var step = container.parent; step != null; step = step.parent) {
-                var scale = step.localScale;
-                if (scale.x * scale.y * scale.z < 0f)
-                    sign = -sign;
-            }
-            return sign;
-        }
-
-        internal static Vector3 ContainerScale(Transform container, float size)
-            => new Vector3(ContainerXSign(container) * size, size, size);
-    }
 }

@@ -1,0 +1,119 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text;
+using GojoSatoruMod.Components;
+using RoR2;
+using RoR2.ContentManagement;
+using UnityEngine;
+
+namespace SukunaHost
+{
+    /// <summary>The loader's and the game's part: starts the plug-ins and a run, then runs commands.</summary>
+    public sealed class Session
+    {
+        private static readonly Dictionary<string, KeyCode> Buttons = new Dictionary<string, KeyCode>
+        {
+            ["primary"] = KeyCode.Mouse0, ["secondary"] = KeyCode.Mouse1, ["utility"] = KeyCode.LeftShift,
+            ["special"] = KeyCode.R, ["sprint"] = KeyCode.LeftControl, ["jump"] = KeyCode.Space
+        };
+
+        private readonly List<CharacterBody> enemies = new List<CharacterBody>();
+        private Vector3 aim = Vector3.forward;
+
+        public CharacterBody Player => PlayerCharacterMasterController.instances[0].master.GetBody();
+
+        public IReadOnlyList<CharacterBody> Enemies => enemies;
+
+        /// <summary>Creates the core and the Sukuna plug-in in dependency order, loads their content,
+        /// starts a run with Sukuna as the local player and puts an enemy dummy ahead.</summary>
+        public static Session Start()
+        {
+            Engine.Reset();
+            GameObject loader = new GameObject("BepInEx_Manager");
+            loader.AddComponent<GojoSatoruMod.Plugin>();
+            loader.AddComponent<GojoSatoruMod.Sukuna.SukunaPlugin>();
+            ContentManager.Load();
+            SurvivorDef survivor = SurvivorCatalog.FindSurvivorDef("RyomenSukuna");
+            if (survivor == null)
+                throw new InvalidOperationException("Sukuna was not registered");
+            Run.Begin(survivor);
+            Session session = new Session();
+            session.enemies.Add(Run.instance.SpawnEnemy(new Vector3(0f, 0f, 3f)));
+            Engine.Frame();
+            session.Aim(session.aim);
+            return session;
+        }
+
+        /// <summary>Runs one command line and returns the reply.</summary>
+        public string Execute(string line)
+        {
+            string[] words = line.Trim().Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+            if (words.Length == 0) return "";
+            string rest = words.Length > 1 ? line.Trim().Substring(words[0].Length).Trim() : "";
+            switch (words[0])
+            {
+                case "press": Input.SetKey(Key(rest), true); Engine.Frame(); return "pressed " + rest;
+                case "release": Input.SetKey(Key(rest), false); Engine.Frame(); return "released " + rest;
+                case "tap":
+                    Input.SetKey(Key(rest), true);
+                    Engine.Frame();
+                    Input.SetKey(Key(rest), false);
+                    Engine.Frame();
+                    return "tapped " + rest;
+                case "wait": Engine.Run(Number(words[1])); return "waited " + words[1] + " s";
+                case "aim": Aim(Vector(words)); return "aiming " + aim;
+                case "enemy":
+                    enemies.Add(Run.instance.SpawnEnemy(Vector(words)));
+                    Engine.Frame();
+                    return "enemy at " + Vector(words);
+                case "loadout":
+                    Run.instance.SetPlayerSkillVariant(int.Parse(words[1], CultureInfo.InvariantCulture), uint.Parse(words[2], CultureInfo.InvariantCulture));
+                    Engine.Frame();
+                    Aim(aim);
+                    return "loadout " + words[1] + " = " + words[2] + ", respawned";
+                case "stage":
+                    Run.instance.AdvanceStage();
+                    Engine.Frame();
+                    Aim(aim);
+                    return "stage " + (Run.instance.stageClearCount + 1);
+                case "console": RoR2.Console.Run(rest); Engine.Frame(); return "ran " + rest;
+                case "status": return Status();
+                default: return "unknown command: " + words[0];
+            }
+        }
+
+        public string Status()
+        {
+            StringBuilder text = new StringBuilder();
+            CharacterBody body = Player;
+            if (!body) return "no body";
+            CursedEnergyController energy = body.GetComponent<CursedEnergyController>();
+            text.AppendFormat(CultureInfo.InvariantCulture, "health {0:0.#}/{1:0.#} energy {2:0.#}/{3:0.#}\n",
+                body.healthComponent.health, body.healthComponent.fullHealth, energy ? energy.Current : 0f, energy ? energy.Maximum : 0f);
+            foreach (GenericSkill skill in body.GetComponents<GenericSkill>())
+                text.AppendFormat(CultureInfo.InvariantCulture, "skill {0} ({1}) stock {2}/{3} cooldown {4:0.##}\n",
+                    skill.skillName, skill.skillDef ? skill.skillDef.skillName : "-", skill.stock, skill.maxStock, skill.cooldownRemaining);
+            foreach (EntityStateMachine machine in body.GetComponents<EntityStateMachine>())
+                text.AppendFormat("machine {0}: {1}\n", machine.customName, machine.state?.GetType().Name ?? "-");
+            foreach (CharacterBody enemy in enemies)
+                text.AppendFormat(CultureInfo.InvariantCulture, "enemy {0:0.#}/{1:0.#}{2}\n",
+                    enemy ? enemy.healthComponent.health : 0f, enemy ? enemy.healthComponent.fullHealth : 0f, enemy && enemy.healthComponent.alive ? "" : " dead");
+            return text.ToString().TrimEnd();
+        }
+
+        private void Aim(Vector3 direction)
+        {
+            aim = direction.normalized;
+            if (Player) Player.GetComponent<InputBankTest>().aimDirection = aim;
+        }
+
+        private static KeyCode Key(string name) =>
+            Buttons.TryGetValue(name, out KeyCode key) ? key : (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
+
+        private static float Number(string text) => float.Parse(text, CultureInfo.InvariantCulture);
+
+        private static Vector3 Vector(string[] words) => new Vector3(Number(words[1]), Number(words[2]), Number(words[3]));
+    }
+}

@@ -1,0 +1,111 @@
+// Stand-in for UNet (UnityEngine.Networking): this process is the server and its only client; writers and readers go through real bytes.
+using System.Collections.Generic;
+using System.IO;
+
+namespace UnityEngine.Networking
+{
+    public partial struct NetworkInstanceId
+    {
+        public static readonly NetworkInstanceId Invalid = new NetworkInstanceId(uint.MaxValue);
+        public uint Value { get; }
+
+        public NetworkInstanceId(uint value) { Value = value; }
+
+        public override bool Equals(object obj) => obj is NetworkInstanceId other && other.Value == Value;
+        public override int GetHashCode() => (int)Value;
+        public override string ToString() => Value.ToString();
+        public static bool operator ==(NetworkInstanceId a, NetworkInstanceId b) => a.Value == b.Value;
+        public static bool operator !=(NetworkInstanceId a, NetworkInstanceId b) => a.Value != b.Value;
+    }
+
+    public partial class NetworkIdentity : MonoBehaviour
+    {
+        private static uint next;
+        internal static readonly Dictionary<uint, NetworkIdentity> registry = new Dictionary<uint, NetworkIdentity>();
+        private uint id;
+
+        // Ids are handed out on first use; a copy made by Object.Instantiate is not the registered owner and takes its own.
+        public NetworkInstanceId netId
+        {
+            get
+            {
+                if (!registry.TryGetValue(id, out NetworkIdentity owner) || owner != this) registry[id = ++next] = this;
+                return new NetworkInstanceId(id);
+            }
+        }
+    }
+
+    public partial class NetworkBehaviour : MonoBehaviour
+    {
+        // Unity requires a NetworkIdentity beside every NetworkBehaviour; it is added here on first use.
+        public NetworkInstanceId netId => (GetComponent<NetworkIdentity>() ?? gameObject.AddComponent<NetworkIdentity>()).netId;
+        public bool hasAuthority => true;
+        public bool isServer => true;
+        public bool isClient => true;
+        public bool isLocalPlayer => true;
+    }
+
+    public static partial class NetworkServer
+    {
+        public static bool active => true;
+
+        public static GameObject FindLocalObject(NetworkInstanceId netId) =>
+            NetworkIdentity.registry.TryGetValue(netId.Value, out NetworkIdentity id) && id ? id.gameObject : null;
+    }
+
+    public static partial class NetworkClient
+    {
+        public static bool active => true;
+    }
+
+    public partial class NetworkWriter
+    {
+        private readonly MemoryStream stream = new MemoryStream();
+        private readonly BinaryWriter writer;
+
+        public NetworkWriter() { writer = new BinaryWriter(stream); }
+
+        public void Write(bool value) => writer.Write(value);
+        public void Write(byte value) => writer.Write(value);
+        public void Write(int value) => writer.Write(value);
+        public void Write(uint value) => writer.Write(value);
+        public void Write(float value) => writer.Write(value);
+        public void Write(double value) => writer.Write(value);
+        public void Write(string value) => writer.Write(value ?? "");
+        public void Write(Vector3 value) { Write(value.x); Write(value.y); Write(value.z); }
+        public void Write(Quaternion value) { Write(value.x); Write(value.y); Write(value.z); Write(value.w); }
+        public void Write(Color value) { Write(value.r); Write(value.g); Write(value.b); Write(value.a); }
+        public void Write(NetworkInstanceId value) => WritePackedUInt32(value.Value);
+        public void Write(GameObject value)
+        {
+            NetworkIdentity id = value ? value.GetComponent<NetworkIdentity>() : null;
+            Write(id ? id.netId : NetworkInstanceId.Invalid);
+        }
+
+        public void WritePackedUInt32(uint value) => writer.Write7BitEncodedInt((int)value);
+
+        public byte[] ToArray() => stream.ToArray();
+        public byte[] AsArray() => ToArray();
+    }
+
+    public partial class NetworkReader
+    {
+        private readonly BinaryReader reader;
+
+        public NetworkReader(byte[] buffer) { reader = new BinaryReader(new MemoryStream(buffer)); }
+
+        public bool ReadBoolean() => reader.ReadBoolean();
+        public byte ReadByte() => reader.ReadByte();
+        public int ReadInt32() => reader.ReadInt32();
+        public uint ReadUInt32() => reader.ReadUInt32();
+        public float ReadSingle() => reader.ReadSingle();
+        public double ReadDouble() => reader.ReadDouble();
+        public string ReadString() => reader.ReadString();
+        public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
+        public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
+        public Color ReadColor() => new Color(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
+        public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(ReadPackedUInt32());
+        public GameObject ReadGameObject() => NetworkServer.FindLocalObject(ReadNetworkId());
+        public uint ReadPackedUInt32() => (uint)reader.Read7BitEncodedInt();
+    }
+}
