@@ -1,12 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Text;
 using GojoSatoruMod.Components;
 using RoR2;
 using RoR2.ContentManagement;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 namespace SukunaHost
 {
@@ -19,6 +21,9 @@ namespace SukunaHost
             ["special"] = KeyCode.R, ["sprint"] = KeyCode.LeftControl, ["jump"] = KeyCode.Space
         };
 
+        private static readonly StringWriter log = new StringWriter();
+        private static HashSet<GameObject> loaded;
+
         private readonly List<CharacterBody> enemies = new List<CharacterBody>();
         private Vector3 aim = Vector3.forward;
 
@@ -26,15 +31,26 @@ namespace SukunaHost
 
         public IReadOnlyList<CharacterBody> Enemies => enemies;
 
-        /// <summary>Creates the core and the Sukuna plug-in in dependency order, loads their content,
-        /// starts a run with Sukuna as the local player and puts an enemy dummy ahead.</summary>
+        /// <summary>Everything printed since the plug-ins were loaded.</summary>
+        public static string Log => log.ToString();
+
+        /// <summary>Loads the plug-ins once, as the loader does: the core and the Sukuna plug-in in
+        /// dependency order, then their content. Then starts a run with Sukuna as the local player
+        /// and an enemy dummy ahead, clearing what an earlier run left.</summary>
         public static Session Start()
         {
-            Engine.Reset();
-            GameObject loader = new GameObject("BepInEx_Manager");
-            loader.AddComponent<GojoSatoruMod.Plugin>();
-            loader.AddComponent<GojoSatoruMod.Sukuna.SukunaPlugin>();
-            ContentManager.Load();
+            if (loaded == null)
+            {
+                System.Console.SetOut(new Tee(System.Console.Out, log));
+                GameObject loader = new GameObject("BepInEx_Manager");
+                loader.AddComponent<GojoSatoruMod.Plugin>();
+                loader.AddComponent<GojoSatoruMod.Sukuna.SukunaPlugin>();
+                ContentManager.Load();
+                Engine.Frame();
+                loaded = new HashSet<GameObject>(Object.FindObjectsOfType<GameObject>());
+            }
+            foreach (GameObject left in Object.FindObjectsOfType<GameObject>())
+                if (left && !left.transform.parent && !loaded.Contains(left)) Object.DestroyImmediate(left);
             SurvivorDef survivor = SurvivorCatalog.FindSurvivorDef("RyomenSukuna");
             if (survivor == null)
                 throw new InvalidOperationException("Sukuna was not registered");
@@ -107,6 +123,15 @@ namespace SukunaHost
         {
             aim = direction.normalized;
             if (Player) Player.GetComponent<InputBankTest>().aimDirection = aim;
+        }
+
+        private sealed class Tee : TextWriter
+        {
+            private readonly TextWriter first, second;
+            public Tee(TextWriter first, TextWriter second) { this.first = first; this.second = second; }
+            public override Encoding Encoding => first.Encoding;
+            public override void Write(char value) { first.Write(value); second.Write(value); }
+            public override void Write(string value) { first.Write(value); second.Write(value); }
         }
 
         private static KeyCode Key(string name) =>

@@ -37,7 +37,7 @@ namespace GojoSatoruMod.Components
         internal GenericSkill DomainSkill => domainSkill;
 
         private EntityStateMachine bodyMachine;
-        private bool previousDismantleHeld, previousCleaveHeld, previousDomainHeld;
+        private bool previousDismantleHeld, previousDomainHeld;
         private int nextPunchStep;
         private float dismantlePressedAt;
         private bool dismantleBursting;
@@ -149,7 +149,6 @@ namespace GojoSatoruMod.Components
                     DismantleHeld = false;
                 }
                 previousDismantleHeld = false;
-                previousCleaveHeld = false;
                 previousDomainHeld = false;
                 dismantleBursting = false;
                 return;

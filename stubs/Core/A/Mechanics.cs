@@ -62,9 +62,9 @@ namespace GojoSatoruMod.Components
 
     public partial class JujutsuStance : MonoBehaviour
     {
-        private string onLabel;
-        private string offLabel;
-        private string characterKey;
+        [SerializeField] private string onLabel;
+        [SerializeField] private string offLabel;
+        [SerializeField] private string characterKey;
         private CharacterBody body;
 
         public bool Engaged { get; private set; }

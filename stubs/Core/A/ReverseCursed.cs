@@ -23,7 +23,7 @@ namespace GojoSatoruMod.Components
     // while the key is up. Without Mobile the body stands still while healing.
     public partial class JujutsuReverseCursed : MonoBehaviour
     {
-        private JujutsuReverseProfile profile;
+        [SerializeField] private JujutsuReverseProfile profile;
         private CharacterBody body;
         private CursedEnergyController energy;
         private float held;

@@ -82,6 +82,7 @@ namespace GojoSatoruMod.Components
             if (bodyPrefab && masterPrefab) return;
             bodyPrefab = PrefabAPI.InstantiateClone(LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterBodies/MercBody"), "MahoragaBody", true);
             bodyPrefab.AddComponent<MahoragaAdaptation>();
+            bodyPrefab.GetComponent<CharacterBody>().baseNameToken = "Mahoraga";
             masterPrefab = PrefabAPI.InstantiateClone(LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterMasters/MercMonsterMaster"), "MahoragaMaster", true);
             masterPrefab.GetComponent<CharacterMaster>().bodyPrefab = bodyPrefab;
             masterPrefab.AddComponent<MahoragaInheritance>();

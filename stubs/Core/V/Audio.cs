@@ -1,6 +1,5 @@
 // Stand-in for the shared core's audio and asset loader: icons/textures from files with fallbacks, silent PCM sounds, domain music slot.
 using System;
-using System.IO;
 using GojoSatoruMod.Components;
 using GojoSatoruMod.Visuals;
 using UnityEngine;
@@ -26,7 +25,7 @@ namespace GojoSatoruMod.Content
         public static Texture2D LoadPersistentTexture(string relativePath, string textureName)
         {
             string path = JujutsuAssetPaths.Find("assets", relativePath);
-            if (!File.Exists(path)) return null;
+            if (path == null) return null;
             Texture2D texture = JujutsuTextures.Load(path, textureName, TextureWrapMode.Clamp);
             PreparePersistentTexture(texture);
             return texture;
