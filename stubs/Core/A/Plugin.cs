@@ -53,7 +53,7 @@ namespace GojoSatoruMod
 
         public static void Step(string label, Action step)
         {
-            try { step(); }
+            try { step(); Plugin.Log?.LogInfo($"start-up: {label} loaded"); }
             catch (Exception e) { Fail(label, e); }
         }
 
@@ -80,7 +80,7 @@ namespace GojoSatoruMod
             catch (Exception e) { Fail(label, e); yield break; }
             while (true)
             {
-                try { if (!inner.MoveNext()) yield break; }
+                try { if (!inner.MoveNext()) { Plugin.Log?.LogInfo($"start-up: {label} loaded"); yield break; } }
                 catch (Exception e) { Fail(label, e); yield break; }
                 yield return inner.Current;
             }
