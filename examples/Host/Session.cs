@@ -23,6 +23,7 @@ namespace SukunaHost
 
         private static readonly StringWriter log = new StringWriter();
         private static HashSet<GameObject> loaded;
+        private static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
 
         private readonly List<CharacterBody> enemies = new List<CharacterBody>();
         private Vector3 aim = Vector3.forward;
@@ -49,6 +50,8 @@ namespace SukunaHost
                 Engine.Frame();
                 loaded = new HashSet<GameObject>(Object.FindObjectsOfType<GameObject>());
             }
+            foreach (KeyCode key in held) Input.SetKey(key, false);
+            held.Clear();
             foreach (GameObject left in Object.FindObjectsOfType<GameObject>())
                 if (left && !left.transform.parent && !loaded.Contains(left)) Object.DestroyImmediate(left);
             SurvivorDef survivor = SurvivorCatalog.FindSurvivorDef("RyomenSukuna");
@@ -70,8 +73,8 @@ namespace SukunaHost
             string rest = words.Length > 1 ? line.Trim().Substring(words[0].Length).Trim() : "";
             switch (words[0])
             {
-                case "press": Input.SetKey(Key(rest), true); Engine.Frame(); return "pressed " + rest;
-                case "release": Input.SetKey(Key(rest), false); Engine.Frame(); return "released " + rest;
+                case "press": held.Add(Key(rest)); Input.SetKey(Key(rest), true); Engine.Frame(); return "pressed " + rest;
+                case "release": held.Remove(Key(rest)); Input.SetKey(Key(rest), false); Engine.Frame(); return "released " + rest;
                 case "tap":
                     Input.SetKey(Key(rest), true);
                     Engine.Frame();
