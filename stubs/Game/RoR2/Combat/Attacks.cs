@@ -1,4 +1,4 @@
-// Stand-in for RoR2's attacks: BlastAttack, OverlapAttack (+ HitBoxGroup/HitBox as spheres), BulletAttack, BullseyeSearch — all against hurt boxes.
+// Stand-in for RoR2's attacks: BlastAttack and BullseyeSearch — all against hurt boxes.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -40,80 +40,6 @@ namespace RoR2
                 });
             }
             return new Result { hitCount = hits.Count };
-        }
-    }
-
-    public partial class HitBoxGroup : MonoBehaviour
-    {
-        public HitBox[] hitBoxes;
-    }
-
-    public partial class HitBox : MonoBehaviour
-    {
-    }
-
-    public partial class OverlapAttack
-    {
-        public GameObject attacker;
-        public TeamIndex teamIndex;
-        public HitBoxGroup hitBoxGroup;
-        public float damage;
-        public Vector3 forceVector;
-        public bool isCrit;
-        public DamageTypeCombo damageType;
-        readonly HashSet<HealthComponent> struck = new HashSet<HealthComponent>();
-
-        public bool Fire(List<HurtBox> hitResults = null)
-        {
-            bool any = false;
-            foreach (HitBox hitBox in hitBoxGroup.hitBoxes)
-            {
-                Transform t = hitBox.transform;
-                Vector3 size = t.lossyScale;
-                foreach (KeyValuePair<HealthComponent, HurtBox> hit in HurtBox.InSphere(t.position, Mathf.Max(size.x, Mathf.Max(size.y, size.z)) * 0.5f, teamIndex))
-                {
-                    if (!struck.Add(hit.Key)) continue;
-                    any = true;
-                    hitResults?.Add(hit.Value);
-                    hit.Key.TakeDamage(new DamageInfo
-                    {
-                        attacker = attacker, inflictor = attacker, damage = damage, crit = isCrit, position = hit.Value.transform.position,
-                        force = forceVector, damageType = damageType
-                    });
-                }
-            }
-            return any;
-        }
-    }
-
-    public partial class BulletAttack
-    {
-        public GameObject owner;
-        public Vector3 origin, aimVector;
-        public float maxDistance = 200f, radius, damage = 1f, force;
-        public bool isCrit;
-        public DamageTypeCombo damageType;
-
-        public void Fire()
-        {
-            Vector3 dir = aimVector.normalized;
-            float reach = Physics.Raycast(origin, dir, out RaycastHit wall, maxDistance, LayerIndex.world.mask, QueryTriggerInteraction.Ignore) ? wall.distance : maxDistance;
-            HealthComponent best = null;
-            float bestAlong = float.MaxValue;
-            foreach (KeyValuePair<HealthComponent, HurtBox> hit in HurtBox.InSphere(origin + dir * (reach * 0.5f), reach * 0.5f + radius + 2f, HurtBox.TeamOf(owner)))
-            {
-                Vector3 at = hit.Value.transform.position;
-                float along = Mathf.Clamp(Vector3.Dot(at - origin, dir), 0f, reach);
-                if (Vector3.Distance(origin + dir * along, at) > radius + HurtBox.Reach(hit.Value.GetComponent<Collider>()) || along >= bestAlong) continue;
-                best = hit.Key;
-                bestAlong = along;
-            }
-            if (!best) return;
-            best.TakeDamage(new DamageInfo
-            {
-                attacker = owner, inflictor = owner, damage = damage, crit = isCrit, position = origin + dir * bestAlong,
-                force = dir * force, damageType = damageType
-            });
         }
     }
 
