@@ -65,7 +65,7 @@ namespace GojoSatoruMod.Visuals
         {
             if (!File.Exists(path)) return null;
             var texture = new Texture2D(2, 2, TextureFormat.RGBA32, generateMipMaps) { name = textureName, wrapMode = wrap };
-            texture.LoadImage(File.ReadAllBytes(path));
+            if (!texture.LoadImage(File.ReadAllBytes(path))) return null;
             onLoaded?.Invoke(texture);
             return texture;
         }
