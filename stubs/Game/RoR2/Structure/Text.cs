@@ -66,13 +66,17 @@ namespace RoR2
                 Type[] types;
                 try { types = assembly.GetTypes(); }
                 catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
-                foreach (Type type in types)
-                    foreach (MethodInfo method in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
-                        if (method.GetCustomAttribute<ConCommandAttribute>()?.commandName == name)
-                        {
-                            method.Invoke(null, new object[] { args });
-                            return;
-                        }
+                try
+                {
+                    foreach (Type type in types)
+                        foreach (MethodInfo method in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+                            if (method.GetCustomAttribute<ConCommandAttribute>()?.commandName == name)
+                            {
+                                method.Invoke(null, new object[] { args });
+                                return;
+                            }
+                }
+                catch (TypeLoadException) { }
             }
             System.Console.Out.WriteLine("Unknown command: " + name);
         }
