@@ -67,17 +67,13 @@ namespace RoR2
                 Type[] types;
                 try { types = assembly.GetTypes(); }
                 catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
-                try
-                {
-                    foreach (Type type in types)
-                        foreach (MethodInfo method in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
-                            if (method.GetCustomAttribute<ConCommandAttribute>()?.commandName == name)
-                            {
-                                method.Invoke(null, new object[] { args });
-                                return;
-                            }
-                }
-                catch (TypeLoadException) { }
+                foreach (Type type in types)
+                    foreach (MethodInfo method in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
+                        if (method.GetCustomAttribute<ConCommandAttribute>()?.commandName == name)
+                        {
+                            method.Invoke(null, new object[] { args });
+                            return;
+                        }
             }
             System.Console.Out.WriteLine("Unknown command: " + name);
         }
