@@ -63,6 +63,7 @@ namespace RoR2
             var args = new ConCommandArgs { userArgs = words, senderMaster = players.Count > 0 ? players[0].master : null };
             foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
             {
+                if (assembly != typeof(Console).Assembly && !assembly.GetReferencedAssemblies().Any(r => r.Name == typeof(Console).Assembly.GetName().Name)) continue;
                 Type[] types;
                 try { types = assembly.GetTypes(); }
                 catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
