@@ -39,9 +39,6 @@ namespace UnityEngine.Networking
     {
         // Unity requires a NetworkIdentity beside every NetworkBehaviour; it is added here on first use.
         public NetworkInstanceId netId => (GetComponent<NetworkIdentity>() ?? gameObject.AddComponent<NetworkIdentity>()).netId;
-        public bool hasAuthority => true;
-        public bool isServer => true;
-        public bool isClient => true;
         public bool isLocalPlayer => true;
     }
 
@@ -53,11 +50,6 @@ namespace UnityEngine.Networking
             NetworkIdentity.registry.TryGetValue(netId.Value, out NetworkIdentity id) && id ? id.gameObject : null;
     }
 
-    public static partial class NetworkClient
-    {
-        public static bool active => true;
-    }
-
     public partial class NetworkWriter
     {
         private readonly MemoryStream stream = new MemoryStream();
@@ -67,25 +59,14 @@ namespace UnityEngine.Networking
 
         public void Write(bool value) => writer.Write(value);
         public void Write(byte value) => writer.Write(value);
-        public void Write(int value) => writer.Write(value);
-        public void Write(uint value) => writer.Write(value);
         public void Write(float value) => writer.Write(value);
-        public void Write(double value) => writer.Write(value);
         public void Write(string value) => writer.Write(value ?? "");
         public void Write(Vector3 value) { Write(value.x); Write(value.y); Write(value.z); }
-        public void Write(Quaternion value) { Write(value.x); Write(value.y); Write(value.z); Write(value.w); }
-        public void Write(Color value) { Write(value.r); Write(value.g); Write(value.b); Write(value.a); }
         public void Write(NetworkInstanceId value) => WritePackedUInt32(value.Value);
-        public void Write(GameObject value)
-        {
-            NetworkIdentity id = value ? value.GetComponent<NetworkIdentity>() : null;
-            Write(id ? id.netId : NetworkInstanceId.Invalid);
-        }
 
         public void WritePackedUInt32(uint value) => writer.Write7BitEncodedInt((int)value);
 
         public byte[] ToArray() => stream.ToArray();
-        public byte[] AsArray() => ToArray();
     }
 
     public partial class NetworkReader
@@ -96,16 +77,10 @@ namespace UnityEngine.Networking
 
         public bool ReadBoolean() => reader.ReadBoolean();
         public byte ReadByte() => reader.ReadByte();
-        public int ReadInt32() => reader.ReadInt32();
-        public uint ReadUInt32() => reader.ReadUInt32();
         public float ReadSingle() => reader.ReadSingle();
-        public double ReadDouble() => reader.ReadDouble();
         public string ReadString() => reader.ReadString();
         public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
-        public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
-        public Color ReadColor() => new Color(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
         public NetworkInstanceId ReadNetworkId() => new NetworkInstanceId(ReadPackedUInt32());
-        public GameObject ReadGameObject() => NetworkServer.FindLocalObject(ReadNetworkId());
         public uint ReadPackedUInt32() => (uint)reader.Read7BitEncodedInt();
     }
 }

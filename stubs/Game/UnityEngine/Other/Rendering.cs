@@ -29,7 +29,7 @@ namespace UnityEngine
         public Bounds localBounds;
     }
 
-    public enum SkinQuality { Auto, Bone1, Bone2, Bone4 = 4 }
+    public enum SkinQuality { Bone4 = 4 }
 
     public partial struct BoneWeight
     {
@@ -56,9 +56,9 @@ namespace UnityEngine
         }
     }
 
-    public enum LineTextureMode { Stretch, Tile }
+    public enum LineTextureMode { Stretch }
 
-    public enum LineAlignment { View, TransformZ }
+    public enum LineAlignment { View }
 
     public partial class LineRenderer : Renderer
     {
@@ -94,7 +94,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
 
     public enum IndexFormat { UInt16, UInt32 }
 }
