@@ -25,7 +25,7 @@ namespace BepInEx
     public partial class BepInDependency : Attribute
     {
         [Flags]
-        public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
+        public enum DependencyFlags { HardDependency = 1 }
 
         public string DependencyGUID { get; }
         public DependencyFlags Flags { get; } = DependencyFlags.HardDependency;

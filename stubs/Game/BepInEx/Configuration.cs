@@ -33,7 +33,5 @@ namespace BepInEx.Configuration
                 SettingChanged?.Invoke(this, EventArgs.Empty);
             }
         }
-
-        public object BoxedValue { get => Value; set => Value = (T)value; }
     }
 }

@@ -24,9 +24,9 @@ namespace R2API
 
 namespace R2API.Utils
 {
-    public enum CompatibilityLevel { NoNeedForSync, EveryoneMustHaveMod }
+    public enum CompatibilityLevel { EveryoneMustHaveMod = 1 }
 
-    public enum VersionStrictness { DifferentModVersionsAreOk, EveryoneNeedSameModVersion }
+    public enum VersionStrictness { EveryoneNeedSameModVersion = 1 }
 
     [AttributeUsage(AttributeTargets.Assembly | AttributeTargets.Class)]
     public partial class NetworkCompatibility : Attribute
