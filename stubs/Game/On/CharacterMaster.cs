@@ -1,4 +1,4 @@
-// Stand-in for the MonoMod On.RoR2.CharacterMaster hooks: handlers chain around the master's own TryReviveOnBodyDeath and TrueKill.
+// Stand-in for the MonoMod On.RoR2.CharacterMaster hooks: handlers chain around the master's own TryReviveOnBodyDeath; TrueKill handlers are only kept (nothing kills that way).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -34,16 +34,6 @@ namespace On.RoR2
                 orig = (s, b) => hook(inner, s, b);
             }
             return orig(self, body);
-        }
-
-        internal static void RunTrueKill(global::RoR2.CharacterMaster self, GameObject killer, GameObject inflictor, global::RoR2.DamageTypeCombo damageType, orig_TrueKill_GameObject_GameObject_DamageTypeCombo orig)
-        {
-            foreach (hook_TrueKill_GameObject_GameObject_DamageTypeCombo hook in trueKillHooks.ToArray())
-            {
-                orig_TrueKill_GameObject_GameObject_DamageTypeCombo inner = orig;
-                orig = (s, k, i, d) => hook(inner, s, k, i, d);
-            }
-            orig(self, killer, inflictor, damageType);
         }
     }
 }

@@ -13,7 +13,6 @@ namespace RoR2
         [Flags]
         public enum BodyFlags : uint
         {
-            None = 0,
             IgnoreFallDamage = 1,
             SprintAnyDirection = 2
         }

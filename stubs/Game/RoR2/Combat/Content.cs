@@ -27,8 +27,6 @@ namespace RoR2
 
         public int GetItemCountEffective(ItemDef itemDef) => itemDef && items.TryGetValue(itemDef, out int n) ? n : 0;
         public int GetItemCountPermanent(ItemDef itemDef) => GetItemCountEffective(itemDef);
-
-        public void GiveItem(ItemDef itemDef, int count = 1) => items[itemDef] = GetItemCountEffective(itemDef) + count;
     }
 
     public static partial class RoR2Content

@@ -30,12 +30,6 @@ namespace RoR2
 
         internal static TeamIndex TeamOf(HealthComponent hc) => hc.body && hc.body.teamComponent ? hc.body.teamComponent.teamIndex : TeamIndex.None;
 
-        internal static TeamIndex TeamOf(GameObject attacker)
-        {
-            TeamComponent team = attacker ? attacker.GetComponent<TeamComponent>() : null;
-            return team ? team.teamIndex : TeamIndex.None;
-        }
-
         internal static float Reach(Collider c) => c is SphereCollider s ? s.radius * c.transform.lossyScale.x : 0f;
     }
 

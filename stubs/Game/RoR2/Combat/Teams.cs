@@ -9,8 +9,6 @@ namespace RoR2
         Neutral,
         Player,
         Monster,
-        Lunar,
-        Void,
         Count
     }
 

@@ -2,7 +2,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using RoR2.ContentManagement;
 using RoR2.ExpansionManagement;
 using RoR2.Skills;
 using UnityEngine;
@@ -31,7 +30,6 @@ namespace RoR2.ContentManagement
 
     public interface IContentPackProvider
     {
-        string identifier { get; }
         IEnumerator LoadStaticContentAsync(LoadStaticContentAsyncArgs args);
         IEnumerator GenerateContentPackAsync(GetContentPackAsyncArgs args);
         IEnumerator FinalizeAsync(FinalizeAsyncArgs args);

@@ -65,14 +65,6 @@ namespace RoR2
         }
 
         public bool TryReviveOnBodyDeath(CharacterBody body) => On.RoR2.CharacterMaster.RunTryRevive(this, body, (self, b) => false);
-
-        public void TrueKill(GameObject killerOverride = null, GameObject inflictorOverride = null, DamageTypeCombo damageTypeOverride = default) =>
-            On.RoR2.CharacterMaster.RunTrueKill(this, killerOverride, inflictorOverride, damageTypeOverride, (self, killer, inflictor, damageType) =>
-            {
-                HealthComponent health = self.body ? self.body.healthComponent : null;
-                if (health && health.alive)
-                    health.TakeDamage(new DamageInfo { attacker = killer, inflictor = inflictor, damage = health.health, damageType = damageType | DamageType.BypassArmor | DamageType.BypassBlock });
-            });
     }
 
     public partial class MinionOwnership : NetworkBehaviour

@@ -1,5 +1,4 @@
 // Stand-in for RoR2's model side: ModelLocator, CharacterModel, ModelSkinController, SkinDef / SkinDefParams (applied by child paths).
-using System;
 using System.Collections;
 using System.Collections.Generic;
 using RoR2.ContentManagement;

@@ -5,7 +5,6 @@ using RoR2.ExpansionManagement;
 using RoR2.UI;
 using UnityEngine;
 using UnityEngine.Networking;
-using Object = UnityEngine.Object;
 
 namespace RoR2
 {

@@ -55,7 +55,7 @@ namespace RoR2.Skills
 
 namespace RoR2
 {
-    public enum SkillSlot { None = -1, Primary, Secondary, Utility, Special }
+    public enum SkillSlot { Primary, Secondary, Utility, Special }
 
     public partial class GenericSkill : MonoBehaviour
     {
