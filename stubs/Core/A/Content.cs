@@ -44,8 +44,6 @@ namespace GojoSatoruMod.Content
 
         public partial class Provider : IContentPackProvider
         {
-            public string identifier => Plugin.Guid;
-
             public IEnumerator LoadStaticContentAsync(LoadStaticContentAsyncArgs args)
             {
                 yield break;

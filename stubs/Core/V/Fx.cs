@@ -7,7 +7,7 @@ namespace GojoSatoruMod.Visuals
     public enum JujutsuMoteKind
     {
         Spark, Heat, Shatter, Haze, Blue, Crimson, Gather, Recoil, Magical, Fire, Ember, Curse, Ground,
-        Trail, Speed, Rush, Rise, Decay, Microburst, Dust, Smoke, Float, Scorch, Residue
+        Trail, Speed, Rush, Rise, Decay, Microburst, Dust, Smoke, Float
     }
 
     public static partial class JujutsuMotes

@@ -23,8 +23,8 @@ namespace GojoSatoruMod.Visuals
     {
         Idle, Stand, Walk, Backpedal, Run, Sprint, StrafeLeft, StrafeRight, Skid, Jump, Fall, Land, Roll, Skate,
         Punch, PunchCombo, Kick, Slash, RightSlash, Dismantle, Cleave, Fuga, FugaCharging, Beam, WaterGather, Confluence,
-        Heal, SukunaStep, Domain, DomainCast, DomainCloak, Signature, TenShadows, SukunaIncarnationCrouch, SukunaIncarnationReveal,
-        CarryReady, CarryRun, CarryHit, CarryAir, CarryLand, Hurt, Emote, Taunt, Death, Spawn
+        Heal, SukunaStep, Domain, DomainCast, TenShadows, SukunaIncarnationCrouch, SukunaIncarnationReveal,
+        Hurt, Emote, Taunt, Death, Spawn
     }
 
     public partial class GojoModelAnimator : MonoBehaviour
