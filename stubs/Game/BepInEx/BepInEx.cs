@@ -9,15 +9,11 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class)]
     public partial class BepInPlugin : Attribute
     {
-        public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
 
         public BepInPlugin(string GUID, string Name, string Version)
         {
-            this.GUID = GUID;
             this.Name = Name;
-            this.Version = new Version(Version);
         }
     }
 
@@ -27,25 +23,13 @@ namespace BepInEx
         [Flags]
         public enum DependencyFlags { HardDependency = 1 }
 
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; } = DependencyFlags.HardDependency;
-        public Version MinimumVersion { get; } = new Version(0, 0);
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
 
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
-        {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
-        }
-
-        public BepInDependency(string DependencyGUID, string MinimumDependencyVersion) : this(DependencyGUID)
-        {
-            MinimumVersion = new Version(MinimumDependencyVersion);
-        }
+        public BepInDependency(string DependencyGUID, string MinimumDependencyVersion) { }
     }
 
     public partial class PluginInfo
     {
-        public BepInPlugin Metadata { get; internal set; }
         public string Location { get; internal set; }
     }
 
@@ -59,7 +43,7 @@ namespace BepInEx
         {
             Type type = GetType();
             BepInPlugin metadata = (BepInPlugin)Attribute.GetCustomAttribute(type, typeof(BepInPlugin));
-            Info = new PluginInfo { Metadata = metadata, Location = type.Assembly.Location };
+            Info = new PluginInfo { Location = type.Assembly.Location };
             Logger = new ManualLogSource(metadata.Name);
         }
     }

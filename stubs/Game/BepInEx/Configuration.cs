@@ -18,10 +18,9 @@ namespace BepInEx.Configuration
     public partial class ConfigEntry<T>
     {
         private T value;
-        public T DefaultValue { get; }
         public event EventHandler SettingChanged;
 
-        public ConfigEntry(T defaultValue) { value = DefaultValue = defaultValue; }
+        public ConfigEntry(T defaultValue) { value = defaultValue; }
 
         public T Value
         {

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's Animator, HumanBodyBones, AnimationCurve and Keyframe: values are held, nothing is animated.
+// Stand-in for UnityEngine's Animator, HumanBodyBones, AnimationCurve and Keyframe: nothing is animated.
 namespace UnityEngine
 {
     public partial class Animator : Behaviour
@@ -21,20 +21,16 @@ namespace UnityEngine
 
     public partial struct Keyframe
     {
-        public float time, value;
-        public Keyframe(float time, float value) { this.time = time; this.value = value; }
+        public Keyframe(float time, float value) { }
     }
 
     public partial class AnimationCurve
     {
-        public Keyframe[] keys;
-
-        public AnimationCurve(params Keyframe[] keys) { this.keys = keys; }
+        public AnimationCurve(params Keyframe[] keys) { }
     }
 
     public partial class Light : Behaviour
     {
-        public Color color = Color.white;
         public float intensity = 1f, range = 10f;
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's Input and KeyCode: keys are set by the host; Down/Up hold for the one frame after a change.
+// Stand-in for UnityEngine's Input and KeyCode: keys are set by the host; GetKeyDown holds for the one frame after a press.
 using System.Collections.Generic;
 
 namespace UnityEngine
