@@ -13,14 +13,12 @@ namespace RoR2
             public int hitCount;
         }
 
-        public GameObject attacker, inflictor;
+        public GameObject attacker;
         public TeamIndex teamIndex;
         public Vector3 position, bonusForce;
-        public float radius, baseDamage, baseForce, procCoefficient = 1f;
+        public float radius, baseDamage, baseForce;
         public bool crit;
         public DamageTypeCombo damageType;
-        public DamageColorIndex damageColorIndex;
-        public ProcChainMask procChainMask;
         public FalloffModel falloffModel = FalloffModel.Linear;
 
         public Result Fire()
@@ -34,9 +32,9 @@ namespace RoR2
                 float scale = falloffModel == FalloffModel.Linear ? 1f - fraction : 1f;
                 hit.Key.TakeDamage(new DamageInfo
                 {
-                    attacker = attacker, inflictor = inflictor, damage = baseDamage * scale, crit = crit, position = at,
-                    force = ((at - position).normalized * baseForce + bonusForce) * scale, procCoefficient = procCoefficient,
-                    damageType = damageType, damageColorIndex = damageColorIndex
+                    attacker = attacker, damage = baseDamage * scale, crit = crit,
+                    force = ((at - position).normalized * baseForce + bonusForce) * scale,
+                    damageType = damageType
                 });
             }
             return new Result { hitCount = hits.Count };

@@ -33,7 +33,6 @@ namespace RoR2
 
         public string baseNameToken, subtitleNameToken;
         public Texture portraitIcon;
-        public GameObject preferredPodPrefab;
         public Color bodyColor;
         public BodyFlags bodyFlags;
         public BodyIndex bodyIndex = BodyIndex.None;

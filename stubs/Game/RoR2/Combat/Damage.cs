@@ -55,29 +55,24 @@ namespace RoR2
 
     public partial class DamageInfo
     {
-        public GameObject attacker, inflictor;
+        public GameObject attacker;
         public float damage;
         public bool crit;
-        public Vector3 position, force;
-        public float procCoefficient = 1f;
+        public Vector3 force;
         public DamageTypeCombo damageType;
-        public DamageColorIndex damageColorIndex;
     }
 
     public partial class DamageReport
     {
-        public readonly DamageInfo damageInfo;
         public readonly CharacterBody attackerBody, victimBody;
-        public readonly CharacterMaster attackerMaster, attackerOwnerMaster, victimMaster;
+        public readonly CharacterMaster attackerMaster, attackerOwnerMaster;
 
         public DamageReport(DamageInfo damageInfo, HealthComponent victim)
         {
-            this.damageInfo = damageInfo;
             attackerBody = damageInfo.attacker ? damageInfo.attacker.GetComponent<CharacterBody>() : null;
             attackerMaster = attackerBody ? attackerBody.master : null;
             attackerOwnerMaster = attackerMaster && attackerMaster.minionOwnership ? attackerMaster.minionOwnership.ownerMaster : null;
             victimBody = victim ? victim.body : null;
-            victimMaster = victimBody ? victimBody.master : null;
         }
     }
 

@@ -38,7 +38,7 @@ namespace RoR2
                 if (dot.untilTick <= 0f && victim && victim.alive)
                 {
                     dot.untilTick += Interval;
-                    victim.TakeDamage(new DamageInfo { attacker = dot.attacker, damage = dot.damagePerTick, position = transform.position, procCoefficient = 0f, damageType = DamageType.BypassArmor });
+                    victim.TakeDamage(new DamageInfo { attacker = dot.attacker, damage = dot.damagePerTick, damageType = DamageType.BypassArmor });
                 }
                 if (dot.remaining <= 0f) dots.RemoveAt(i);
             }

@@ -1,4 +1,4 @@
-// Stand-in for RoR2's hurt boxes: a HurtBox (with a SphereCollider on layer 15) points at its HealthComponent; HurtBoxGroup lists them.
+// Stand-in for RoR2's hurt boxes: a HurtBox (with a SphereCollider on layer 15) points at its HealthComponent; HurtBoxGroup names the main one.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -7,7 +7,6 @@ namespace RoR2
     public partial class HurtBox : MonoBehaviour
     {
         public HealthComponent healthComponent;
-        public HurtBoxGroup hurtBoxGroup;
 
         internal static HurtBox MainOf(CharacterBody body)
         {
@@ -35,7 +34,6 @@ namespace RoR2
 
     public partial class HurtBoxGroup : MonoBehaviour
     {
-        public HurtBox[] hurtBoxes;
         public HurtBox mainHurtBox;
     }
 }

@@ -78,8 +78,6 @@ namespace RoR2
             HurtBox hurtBox = hurtBoxObject.GetComponent<HurtBox>();
             HurtBoxGroup group = model.gameObject.AddComponent<HurtBoxGroup>();
             hurtBox.healthComponent = prefab.GetComponent<HealthComponent>();
-            hurtBox.hurtBoxGroup = group;
-            group.hurtBoxes = new[] { hurtBox };
             group.mainHurtBox = hurtBox;
             return prefab;
         }
