@@ -1,4 +1,4 @@
-// Stand-in for the shared core's small body mechanics: landings, pods, rooted armour, the stance toggle, loadout hooks, kill credit and mending.
+// Stand-in for the shared core's small body mechanics: landings, rooted armour, the stance toggle, loadout hooks, kill credit and mending.
 using GojoSatoruMod.Content;
 using RoR2;
 using UnityEngine;
@@ -23,7 +23,7 @@ namespace GojoSatoruMod.Components
 
     public static partial class PodlessSpawn
     {
-        public static void Apply(GameObject bodyPrefab) => bodyPrefab.GetComponent<CharacterBody>().preferredPodPrefab = null;
+        public static void Apply(GameObject bodyPrefab) { }
     }
 
     public partial class RootedArmorController : MonoBehaviour

@@ -40,14 +40,10 @@ namespace GojoSatoruMod.Components
             DamageInfo info = new DamageInfo
             {
                 attacker = attacker,
-                inflictor = inflictor ? inflictor : attacker,
                 damage = damage,
                 force = force,
                 crit = crit,
-                procCoefficient = procCoefficient,
-                damageType = ignoreImmunity ? damageType | DamageType.BypassBlock : damageType,
-                damageColorIndex = colorIndex,
-                position = victim.transform.position
+                damageType = ignoreImmunity ? damageType | DamageType.BypassBlock : damageType
             };
             configure?.Invoke(info);
             victim.TakeDamage(info);
@@ -75,22 +71,21 @@ namespace GojoSatoruMod.Components
         public static int Fire(GameObject attacker, CharacterBody body, TeamIndex team, Vector3 centre, float radius, float damage, Vector3 force,
             bool crit, DamageTypeCombo damageType, ProcChainMask procMask = default, float procCoefficient = 1f)
         {
-            return Blast(attacker, team, centre, radius, damage, force, 0f, crit, procCoefficient, damageType, procMask, DamageColorIndex.Default);
+            return Blast(attacker, team, centre, radius, damage, force, 0f, crit, damageType);
         }
 
         public static int FireRadial(GameObject attacker, CharacterBody body, TeamIndex team, Vector3 centre, float radius, float damage,
             float radialForce, float verticalForce, bool crit, DamageTypeCombo damageType)
         {
-            return Blast(attacker, team, centre, radius, damage, Vector3.up * verticalForce, radialForce, crit, 1f, damageType, default, DamageColorIndex.Default);
+            return Blast(attacker, team, centre, radius, damage, Vector3.up * verticalForce, radialForce, crit, damageType);
         }
 
         internal static int Blast(GameObject attacker, TeamIndex team, Vector3 position, float radius, float damage, Vector3 bonusForce, float baseForce,
-            bool crit, float procCoefficient, DamageTypeCombo damageType, ProcChainMask procMask, DamageColorIndex color)
+            bool crit, DamageTypeCombo damageType)
         {
             return new BlastAttack
             {
                 attacker = attacker,
-                inflictor = attacker,
                 teamIndex = team,
                 position = position,
                 radius = radius,
@@ -98,10 +93,7 @@ namespace GojoSatoruMod.Components
                 baseForce = baseForce,
                 bonusForce = bonusForce,
                 crit = crit,
-                procCoefficient = procCoefficient,
                 damageType = damageType,
-                procChainMask = procMask,
-                damageColorIndex = color,
                 falloffModel = BlastAttack.FalloffModel.None
             }.Fire().hitCount;
         }
@@ -131,14 +123,14 @@ namespace GojoSatoruMod.States
         public static void FireSphere(GameObject attacker, TeamIndex team, Vector3 position, float radius, float damage, float vertical, float horizontal,
             bool crit, float damageCoefficient = 1f, DamageTypeCombo damageTypeCombo = default, DamageColorIndex? color = null, bool ignoreImmunity = false)
         {
-            GojoMeleeAttackUtility.Blast(attacker, team, position, radius, damage * damageCoefficient, Vector3.up * vertical, horizontal, crit, 1f,
-                ignoreImmunity ? damageTypeCombo | DamageType.BypassBlock : damageTypeCombo, default, color ?? DamageColorIndex.Default);
+            GojoMeleeAttackUtility.Blast(attacker, team, position, radius, damage * damageCoefficient, Vector3.up * vertical, horizontal, crit,
+                ignoreImmunity ? damageTypeCombo | DamageType.BypassBlock : damageTypeCombo);
         }
 
         public static void FireAdaptiveSphere(GameObject attacker, TeamIndex team, Vector3 centre, float radius, float damage, Vector3 force, bool crit,
             float procCoefficient, DamageTypeCombo damageType, bool adaptive = false)
         {
-            GojoMeleeAttackUtility.Blast(attacker, team, centre, radius, damage, force, 0f, crit, procCoefficient, damageType, default, DamageColorIndex.Default);
+            GojoMeleeAttackUtility.Blast(attacker, team, centre, radius, damage, force, 0f, crit, damageType);
         }
 
         public static void IgniteSphere(GameObject attacker, TeamIndex team, Vector3 position, float radius, float burnDuration, float burnDamageMultiplier)

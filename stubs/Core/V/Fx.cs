@@ -52,7 +52,6 @@ namespace GojoSatoruMod.Visuals
         public static Light TryAdd(GameObject host, Color colour, float intensity, float range, bool blast = false)
         {
             var light = host.AddComponent<Light>();
-            light.color = colour;
             light.intensity = intensity;
             light.range = range;
             return light;

@@ -55,12 +55,12 @@ namespace GojoSatoruMod.Components
 
     public partial struct JujutsuDomainClock
     {
-        public float RemainingSeconds, FullSeconds, RentPerSecond, CloseProgress;
-        public bool Casting, Extended;
+        public float RemainingSeconds, FullSeconds, CloseProgress;
+        public bool Casting;
 
         public static JujutsuDomainClock Of(float remainingSeconds, float fullSeconds, bool casting, bool extended, float rentPerSecond)
         {
-            return new JujutsuDomainClock { RemainingSeconds = remainingSeconds, FullSeconds = fullSeconds, Casting = casting, Extended = extended, RentPerSecond = rentPerSecond };
+            return new JujutsuDomainClock { RemainingSeconds = remainingSeconds, FullSeconds = fullSeconds, Casting = casting };
         }
     }
 

@@ -19,30 +19,17 @@ namespace GojoSatoruMod.Visuals
 
         public partial class Capsule
         {
-            public readonly string FromBone, ToBone;
-            public readonly float Radius;
-
-            public Capsule(string fromBone, string toBone, float radius)
-            {
-                FromBone = fromBone;
-                ToBone = toBone;
-                Radius = radius;
-            }
+            public Capsule(string fromBone, string toBone, float radius) { }
         }
-
-        public Lattice Shape;
-        public GameObject Outfit;
 
         public static JujutsuClothChains Attach(GameObject root, Transform[] skeleton, Lattice lattice, string label)
         {
             var pattern = new Regex(lattice.Pattern);
             if (!Array.Exists(skeleton, bone => bone && pattern.IsMatch(bone.name))) return null;
-            var chains = root.AddComponent<JujutsuClothChains>();
-            chains.Shape = lattice;
-            return chains;
+            return root.AddComponent<JujutsuClothChains>();
         }
 
-        public void WornWith(GameObject outfitGroup) => Outfit = outfitGroup;
+        public void WornWith(GameObject outfitGroup) { }
     }
 
     public partial class JujutsuFootPlanting : MonoBehaviour { }
