@@ -92,12 +92,11 @@ namespace GojoSatoruMod.States
         }
 
         public static void GlideIntoBlow(CharacterMotor motor, bool isAuthority, Vector3 direction, float distance, float age, float duration,
-            float hitFrame, bool keepVertical = true)
+            float hitFrame)
         {
             float window = duration * hitFrame;
             if (!isAuthority || !motor || age >= window) return;
             motor.rootMotion += Vector3.ProjectOnPlane(direction, Vector3.up).normalized * (distance / window * Time.fixedDeltaTime);
-            if (!keepVertical) motor.velocity = new Vector3(motor.velocity.x, 0f, motor.velocity.z);
         }
     }
 }
