@@ -1,4 +1,4 @@
-// Stand-in for the MonoMod On.RoR2.CharacterMaster hooks: handlers chain around the master's own TryReviveOnBodyDeath; TrueKill handlers are only kept (nothing kills that way).
+// Stand-in for the MonoMod On.RoR2.CharacterMaster hooks: handlers chain around the master's own TryReviveOnBodyDeath; TrueKill handlers are dropped (nothing kills that way).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -12,7 +12,6 @@ namespace On.RoR2
         public delegate void hook_TrueKill_GameObject_GameObject_DamageTypeCombo(orig_TrueKill_GameObject_GameObject_DamageTypeCombo orig, global::RoR2.CharacterMaster self, GameObject killerOverride, GameObject inflictorOverride, global::RoR2.DamageTypeCombo damageTypeOverride);
 
         static readonly List<hook_TryReviveOnBodyDeath> reviveHooks = new List<hook_TryReviveOnBodyDeath>();
-        static readonly List<hook_TrueKill_GameObject_GameObject_DamageTypeCombo> trueKillHooks = new List<hook_TrueKill_GameObject_GameObject_DamageTypeCombo>();
 
         public static event hook_TryReviveOnBodyDeath TryReviveOnBodyDeath
         {
@@ -22,8 +21,8 @@ namespace On.RoR2
 
         public static event hook_TrueKill_GameObject_GameObject_DamageTypeCombo TrueKill_GameObject_GameObject_DamageTypeCombo
         {
-            add => trueKillHooks.Add(value);
-            remove => trueKillHooks.Remove(value);
+            add { }
+            remove { }
         }
 
         internal static bool RunTryRevive(global::RoR2.CharacterMaster self, global::RoR2.CharacterBody body, orig_TryReviveOnBodyDeath orig)

@@ -1,5 +1,4 @@
-// Stand-in for RoR2's buffs, items and inventory: BuffDef/BuffIndex, ItemDef, Inventory, RoR2Content.Buffs/Items/Artifacts (made on first access).
-using System.Collections.Generic;
+// Stand-in for RoR2's buffs, items and inventory (nothing gives items, so every count is 0): BuffDef/BuffIndex, ItemDef, Inventory, RoR2Content.Buffs/Items/Artifacts (made on first access).
 using UnityEngine;
 
 namespace RoR2
@@ -23,9 +22,7 @@ namespace RoR2
 
     public partial class Inventory : MonoBehaviour
     {
-        readonly Dictionary<ItemDef, int> items = new Dictionary<ItemDef, int>();
-
-        public int GetItemCountEffective(ItemDef itemDef) => itemDef && items.TryGetValue(itemDef, out int n) ? n : 0;
+        public int GetItemCountEffective(ItemDef itemDef) => 0;
         public int GetItemCountPermanent(ItemDef itemDef) => GetItemCountEffective(itemDef);
     }
 

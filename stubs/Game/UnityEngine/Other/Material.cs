@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine's Material and Shader: a material keeps its properties and keywords in dictionaries.
+// Stand-in for UnityEngine's Material and Shader: a material keeps its properties in a dictionary; keywords are not kept.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -16,7 +16,6 @@ namespace UnityEngine
     {
         // Object.Instantiate copies member-wise: a copy sees another owner and takes its own store before writing.
         private Dictionary<string, object> values = new Dictionary<string, object>();
-        private HashSet<string> keywords = new HashSet<string>();
         private Material owner;
         public Shader shader;
         public int renderQueue = -1;
@@ -24,16 +23,14 @@ namespace UnityEngine
         public Material(Shader shader) { this.shader = shader; owner = this; }
 
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 
         public bool HasProperty(string name) => true;
         public void SetColor(string name, Color value) => Set(name, value);
         public void SetFloat(string name, float value) => Set(name, value);
         public void SetTexture(string name, Texture value) => Set(name, value);
         public Color GetColor(string name) => values.TryGetValue(name, out object v) ? (Color)v : Color.white;
-        public Texture GetTexture(string name) => values.TryGetValue(name, out object v) ? (Texture)v : null;
-        public void EnableKeyword(string keyword) { Own(); keywords.Add(keyword); }
-        public void DisableKeyword(string keyword) { Own(); keywords.Remove(keyword); }
+        public void EnableKeyword(string keyword) { }
+        public void DisableKeyword(string keyword) { }
 
         private void Set(string name, object value) { Own(); values[name] = value; }
 
@@ -41,7 +38,6 @@ namespace UnityEngine
         {
             if (owner == this) return;
             values = new Dictionary<string, object>(values);
-            keywords = new HashSet<string>(keywords);
             owner = this;
         }
     }
