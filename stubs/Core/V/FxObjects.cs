@@ -38,13 +38,13 @@ namespace GojoSatoruMod.Visuals
     {
         public static bool CanDrawDark => true;
 
-        public static Material CreateLineMaterial(string name, Color tint, float glow, Texture2D texture) => Create(name, tint, texture);
+        public static Material CreateLineMaterial(string name, Color tint, float glow, Texture2D texture) => Create(name, tint);
 
-        public static Material CreateBlendedMaterial(string name, Color tint, Texture2D texture) => Create(name, tint, texture);
+        public static Material CreateBlendedMaterial(string name, Color tint, Texture2D texture) => Create(name, tint);
 
-        private static Material Create(string name, Color tint, Texture2D texture)
+        private static Material Create(string name, Color tint)
         {
-            return new Material(Shader.Find("Sprites/Default")) { name = name, color = tint, mainTexture = texture };
+            return new Material(Shader.Find("Sprites/Default")) { name = name, color = tint };
         }
 
         public static void PrepareRenderer(Renderer renderer)
