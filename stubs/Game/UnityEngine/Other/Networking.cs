@@ -11,9 +11,6 @@ namespace UnityEngine.Networking
 
         public NetworkInstanceId(uint value) { Value = value; }
 
-        public override bool Equals(object obj) => obj is NetworkInstanceId other && other.Value == Value;
-        public override int GetHashCode() => (int)Value;
-        public override string ToString() => Value.ToString();
         public static bool operator ==(NetworkInstanceId a, NetworkInstanceId b) => a.Value == b.Value;
         public static bool operator !=(NetworkInstanceId a, NetworkInstanceId b) => a.Value != b.Value;
     }
