@@ -74,7 +74,7 @@ namespace UnityEngine
             {
                 bool all = t.Assembly == typeof(Object).Assembly && t.Namespace?.StartsWith("UnityEngine") == true;
                 foreach (FieldInfo f in t.GetFields(DeclaredFields))
-                    if ((f.Attributes & FieldAttributes.NotSerialized) == 0 && !typeof(Delegate).IsAssignableFrom(f.FieldType) && (all || !f.IsInitOnly && (f.IsPublic || f.IsDefined(typeof(SerializeField)))))
+                    if (!f.IsDefined(typeof(NonSerializedAttribute)) && !typeof(Delegate).IsAssignableFrom(f.FieldType) && (all || !f.IsInitOnly && (f.IsPublic || f.IsDefined(typeof(SerializeField)))))
                         list.Add(f);
             }
             return fieldCache[type] = list.ToArray();
@@ -121,11 +121,11 @@ namespace UnityEngine
                     for (int i = 0; i < list.Count; i++) list[i] = Copy(list[i], map, depth + 1);
                 return copy;
             }
-            if (type.IsValueType || (type.Attributes & TypeAttributes.Serializable) != 0 && type.Assembly != typeof(object).Assembly)
+            if (type.IsValueType || type.IsDefined(typeof(SerializableAttribute), false) && type.Assembly != typeof(object).Assembly)
             {
                 object copy = memberwise.Invoke(value, null);
                 foreach (FieldInfo f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
-                    if (!f.FieldType.IsPrimitive && (f.Attributes & FieldAttributes.NotSerialized) == 0) f.SetValue(copy, Copy(f.GetValue(value), map, depth + 1));
+                    if (!f.FieldType.IsPrimitive && !f.IsDefined(typeof(NonSerializedAttribute))) f.SetValue(copy, Copy(f.GetValue(value), map, depth + 1));
                 return copy;
             }
             return value;

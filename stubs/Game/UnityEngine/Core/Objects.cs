@@ -10,7 +10,7 @@ namespace UnityEngine
     {
         private static int nextId;
         [NonSerialized] internal int id = NextId();
-        [NonSerialized] internal bool destroyed;
+        [NonSerialized] internal bool destroyed, dying;
         [NonSerialized] internal string objName;
         public HideFlags hideFlags;
         internal static int NextId() => ++nextId;
@@ -52,13 +52,12 @@ namespace UnityEngine
             var found = new List<T>();
             foreach (GameObject go in Engine.objects.ToArray())
             {
-                if (go.destroyed || !go.activeInHierarchy) continue;
+                if (!go.activeInHierarchy) continue;
                 if (go is T g) found.Add(g);
                 foreach (Component c in go.components) if (c is T t && (c is not Behaviour b || b.enabled)) found.Add(t);
             }
             return found.ToArray();
         }
-        public static T FindObjectOfType<T>() where T : Object { T[] all = FindObjectsOfType<T>(); return all.Length > 0 ? all[0] : null; }
 
         public static T Instantiate<T>(T original) where T : Object => (T)CloneObject(original, null, false, null, default);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
@@ -79,7 +78,6 @@ namespace UnityEngine
         public string tag = "Untagged";
         public Transform transform { get; internal set; }
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] components)
         {
             objName = name;
@@ -99,10 +97,8 @@ namespace UnityEngine
             Engine.objects.Add(this);
         }
 
-        public GameObject gameObject => this;
         public bool activeSelf => activeSelfValue;
         public bool activeInHierarchy => !destroyed && activeSelfValue && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public bool CompareTag(string t) => tag == t;
         public void SetActive(bool value)
         {
             if (destroyed || activeSelfValue == value) return;
@@ -116,13 +112,14 @@ namespace UnityEngine
             {
                 liveActive = now;
                 foreach (Component c in components.ToArray())
-                    if (!c.destroyed && c.go == this) { if (now) c.Activate(); else c.Deactivate(); }
+                    if (!c.destroyed && c.go == this && liveActive == now) { if (now) c.Activate(); else c.Deactivate(); }
             }
             foreach (Transform child in transform.children.ToArray()) child.go.Refresh();
         }
         internal void Kill()
         {
-            if (destroyed) return;
+            if (destroyed || dying) return;
+            dying = true;
             activeSelfValue = false;
             Refresh();
             foreach (Transform child in transform.children.ToArray()) child.go.Kill();
@@ -147,17 +144,11 @@ namespace UnityEngine
             if (liveActive) c.Activate();
             return c;
         }
-        public Component GetComponent(Type type)
-        {
-            foreach (Component c in components) if (!c.destroyed && type.IsInstanceOfType(c)) return c;
-            return null;
-        }
         public T GetComponent<T>()
         {
             foreach (Component c in components) if (!c.destroyed && c is T t) return t;
             return default;
         }
-        public bool TryGetComponent<T>(out T component) => (component = GetComponent<T>()) != null;
         public T[] GetComponents<T>()
         {
             var list = new List<T>();
@@ -201,23 +192,19 @@ namespace UnityEngine
         [NonSerialized] internal GameObject go;
         public GameObject gameObject => go;
         public Transform transform => go?.transform;
-        public string tag { get => go.tag; set => go.tag = value; }
-        public bool CompareTag(string t) => go.tag == t;
         public T GetComponent<T>() => go.GetComponent<T>();
-        public Component GetComponent(Type type) => go.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => go.TryGetComponent(out component);
         public T[] GetComponents<T>() => go.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => go.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => go.GetComponentsInParent<T>(includeInactive);
 
         internal virtual void Activate() { }
         internal virtual void Deactivate() { }
         internal virtual void Kill() { }
         internal void Remove()
         {
-            if (this is Transform || destroyed) return;
+            if (this is Transform || destroyed || dying || go.dying) return;
+            dying = true;
             if (go.liveActive) Deactivate();
             Kill();
             destroyed = true;

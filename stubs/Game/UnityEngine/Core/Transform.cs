@@ -18,15 +18,12 @@ namespace UnityEngine
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
-        public int GetSiblingIndex() => parentValue == null ? 0 : parentValue.children.IndexOf(this);
-        public void SetSiblingIndex(int index)
+        public void SetAsLastSibling()
         {
             if (parentValue == null) return;
             parentValue.children.Remove(this);
-            parentValue.children.Insert(Mathf.Clamp(index, 0, parentValue.children.Count), this);
+            parentValue.children.Add(this);
         }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public bool IsChildOf(Transform other) { for (Transform t = this; t != null; t = t.parentValue) if (t == other) return true; return false; }
         public Transform Find(string path)
         {
@@ -40,7 +37,6 @@ namespace UnityEngine
             return t;
         }
 
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             Reparent(p, worldPositionStays);
@@ -64,7 +60,6 @@ namespace UnityEngine
         }
         private static float Div(float a, float b) => b == 0f ? 0f : a / b;
         internal void Detach() { parentValue?.children.Remove(this); parentValue = null; }
-        public void DetachChildren() { foreach (Transform c in children.ToArray()) c.SetParent(null, true); }
         internal void ReplaceWith(Transform t)
         {
             t.go = go;
@@ -101,8 +96,6 @@ namespace UnityEngine
             }
         }
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
-        public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { localPosition = p; localRotation = r; }
 
         public Vector3 TransformPoint(Vector3 p)
         {
@@ -118,11 +111,6 @@ namespace UnityEngine
         {
             v = localRotation * Vector3.Scale(localScale, v);
             return parentValue == null ? v : parentValue.TransformVector(v);
-        }
-        public Vector3 InverseTransformVector(Vector3 v)
-        {
-            if (parentValue != null) v = parentValue.InverseTransformVector(v);
-            return Unscale(Quaternion.Inverse(localRotation) * v);
         }
         private Vector3 Unscale(Vector3 v) => new Vector3(Div(v.x, localScale.x), Div(v.y, localScale.y), Div(v.z, localScale.z));
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
@@ -141,7 +129,6 @@ namespace UnityEngine
             if (relativeTo == Space.Self) localRotation *= q;
             else rotation = q * rotation;
         }
-        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
         public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
         {
             if (relativeTo == Space.Self) localRotation *= Quaternion.AngleAxis(angle, axis);
