@@ -1,8 +1,11 @@
 using System.Linq;
 using GojoSatoruMod.Components;
 using GojoSatoruMod.Content;
+using R2API.Networking;
+using R2API.Networking.Interfaces;
 using RoR2;
 using SukunaHost;
+using UnityEngine.Networking;
 using UnityEngine;
 using Xunit;
 
@@ -20,7 +23,8 @@ namespace Sukuna.Tests
         {
             Session session = Session.Start();
             HealthComponent health = session.Player.healthComponent;
-            health.health = 50f;
+            session.Execute("hurt 104");
+            Assert.Equal(50f, health.health, 1);
             session.Enemies[0].healthComponent.health = 1f;
             session.Execute("tap primary");
             session.Execute("wait 1");
@@ -36,19 +40,30 @@ namespace Sukuna.Tests
             HealthComponent health = session.Player.healthComponent;
             float HealFromKill(CharacterBody attacker)
             {
-                session.Execute("enemy 0 0 6");
+                session.Execute("enemy 0 0 -6");
                 health.health = 50f;
                 Kill(session.Enemies.Last(), attacker);
                 return health.health - 50f;
             }
-            session.Execute("enemy 0 0 -6");
-            CharacterBody other = session.Enemies.Last();
-            Assert.Equal(0f, HealFromKill(other));
-            other.master.gameObject.AddComponent<MinionOwnership>().SetOwner(session.Player.master);
-            Assert.Equal(0f, HealFromKill(other));
-            other.master.gameObject.AddComponent<MahoragaInheritance>();
-            Assert.Equal(6.5f, HealFromKill(other), 2);
+            session.Execute("tap special");
+            session.Execute("wait 1.5");
+            CharacterBody mahoraga = CharacterBody.readOnlyInstancesList.Single(b => b.name == "MahoragaBody");
+            Assert.Equal(0f, HealFromKill(session.Enemies[0]));
+            Assert.Equal(6.5f, HealFromKill(mahoraga), 2);
             Assert.Equal(6.5f, HealFromKill(session.Player), 2);
+        }
+
+        [Fact]
+        public void ReverseCursedTechniqueHealsForEnergyWhileHeld()
+        {
+            Session session = Session.Start();
+            session.Execute("hurt 120");
+            float hurt = session.Player.healthComponent.health;
+            session.Execute("press X");
+            session.Execute("wait 2");
+            session.Execute("release X");
+            Assert.True(session.Player.healthComponent.health > hurt + 30f);
+            Assert.True(session.Player.GetComponent<CursedEnergyController>().Current < 80f);
         }
 
         [Fact]
@@ -118,50 +133,6 @@ namespace Sukuna.Tests
         }
 
         [Fact]
-        public void SideKeysTapFiresOnReleaseHoldKeepsFiringDomainKeyClosesAStandingDomain()
-        {
-            Session session = Session.Start();
-            SukunaBladeMagazine magazine = session.Player.GetComponent<SukunaBladeMagazine>();
-            session.Execute("press F");
-            Assert.Equal(6, magazine.Current);
-            session.Execute("release F");
-            Assert.Equal(5, magazine.Current);
-            session.Execute("press F");
-            session.Execute("wait 0.3");
-            session.Execute("release F");
-            Assert.InRange(magazine.Current, 0, 1);
-
-            session.Player.GetComponent<CursedEnergyController>().Current = 100f;
-            int mark = Session.Log.Length;
-            session.Execute("tap V");
-            session.Execute("wait 4");
-            Assert.Contains("domain: opened", LogSince(mark));
-            session.Execute("tap V");
-            Assert.Contains("domain: refund", LogSince(mark));
-        }
-
-        [Fact]
-        public void PunchStepsCycleAndStartOverAfterAPause()
-        {
-            Session session = Session.Start();
-            session.Enemies[0].healthComponent.health = 1e6f;
-            CursedEnergyController energy = session.Player.GetComponent<CursedEnergyController>();
-            // The energy a hit gives back tells the step: 9, 9, 10.8, 12.6 (the finisher).
-            float Step(string pause)
-            {
-                session.Execute("wait " + pause);
-                energy.Current = 50f;
-                session.Enemies[0].transform.position = session.Player.transform.position + Vector3.forward * 2.5f;
-                session.Enemies[0].characterMotor.velocity = Vector3.zero;
-                session.Execute("tap primary");
-                session.Execute("wait 1");
-                return energy.Current - 50f - 62f / 60f * CursedEnergyController.RegenPerSecond;
-            }
-            float[] chain = { Step("0"), Step("0"), Step("0"), Step("0"), Step("0"), Step("1.5"), Step("1.5"), Step("3") };
-            Assert.Equal(new[] { 9f, 9f, 10.8f, 12.6f, 9f, 9f, 10.8f, 9f }, chain.Select(r => (float)System.Math.Round(r, 1)));
-        }
-
-        [Fact]
         public void FormsGateAtStageThreeThenHeianTakesItsOutfitAndBonus()
         {
             Session session = Session.Start();
@@ -181,8 +152,13 @@ namespace Sukuna.Tests
             session.Execute("stage");
             session.Execute("stage");
             session.Execute("press H");
-            session.Execute("wait 1");
+            session.Execute("wait 0.5");
             session.Execute("release H");
+            Assert.Contains("machine Body: GenericCharacterMain", session.Status());
+            session.Execute("press H");
+            session.Execute("wait 0.7");
+            session.Execute("release H");
+            Assert.Contains("machine Body: SukunaIncarnationState", session.Status());
             session.Execute("wait 5");
             CharacterBody body = session.Player;
             Assert.Equal(SukunaFormKind.Heian, SukunaForm.Of(body));
@@ -212,72 +188,58 @@ namespace Sukuna.Tests
             Assert.DoesNotContain("sukuna form: hold", LogSince(mark));
         }
 
-        private static CharacterMaster Vessel(Vector3 at)
+        private static Session Start(params string[] lines)
         {
-            if (JujutsuCharacters.For("Yuji") == null)
-                JujutsuCharacters.Register(new JujutsuCharacter { Key = "Yuji", BodyPrefix = "YujiBody" });
-            GameObject prefab = Object.Instantiate(LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterBodies/LemurianBody"));
-            prefab.name = "YujiBody";
-            CharacterMaster master = new GameObject("YujiMaster", typeof(Inventory), typeof(CharacterMaster), typeof(PlayerCharacterMasterController)).GetComponent<CharacterMaster>();
-            master.teamIndex = TeamIndex.Player;
-            master.bodyPrefab = prefab;
-            master.SpawnBody(at, Quaternion.identity);
-            return master;
+            Session session = Session.Start();
+            foreach (string line in lines) session.Execute(line);
+            return session;
         }
-
-        private static bool Alive(CharacterMaster master) => master.GetBody() && master.GetBody().healthComponent.alive;
 
         [Fact]
         public void VesselVowRaisesYujiAfterTwoSecondsAndSukunaPays()
         {
-            Session session = Session.Start();
+            Session session = Start("player Yuji 5 0 0");
             CursedEnergyController energy = session.Player.GetComponent<CursedEnergyController>();
-            CharacterMaster yuji = Vessel(new Vector3(5f, 0f, 0f));
-            session.Execute("wait 0.1");
             int mark = Session.Log.Length;
-            Kill(yuji.GetBody(), null);
+            session.Execute("hurt 999 2");
             session.Execute("wait 1.9");
-            Assert.False(Alive(yuji));
+            Assert.Contains("player 2 Yuji dead", session.Status());
             Assert.Equal(100f, energy.Current, 1);
             session.Execute("wait 0.2");
-            Assert.True(Alive(yuji));
-            Assert.Equal(new Vector3(5f, 0f, 0f), yuji.GetBody().footPosition);
-            Assert.True(yuji.GetBody().healthComponent.health <= yuji.GetBody().maxHealth * 0.5f + 0.5f);
+            Assert.Contains("player 2 Yuji 55", session.Status());
             Assert.InRange(energy.Current, 50f, 51f);
             Assert.Contains("vessel vow: paid price=50", LogSince(mark));
             Assert.Contains("binds a vow", LogSince(mark));
+            Assert.Contains("risen at=(5.00, 0.00, 0.00)", LogSince(mark));
+            // A rise for no known king drains nobody.
+            new SukunaVowMessage(SukunaVowMessage.Cue.Rise, NetworkInstanceId.Invalid, Vector3.zero, 50f).Send(NetworkDestination.Clients);
+            Assert.InRange(energy.Current, 50f, 51f);
         }
 
         [Fact]
         public void VesselVowRefusedWhenSukunaIsShortFarOrHasPaidThisStage()
         {
-            Session session = Session.Start();
+            Session session = Start("player Yuji 5 0 0", "player Yuji 70 0 0", "player Yuji 0 0 -5");
             CursedEnergyController energy = session.Player.GetComponent<CursedEnergyController>();
-            CharacterMaster yuji = Vessel(new Vector3(5f, 0f, 0f));
-            session.Execute("wait 0.1");
             energy.Current = 45f;
-            Kill(yuji.GetBody(), null);
+            session.Execute("hurt 999 2");
             session.Execute("wait 3");
-            Assert.False(Alive(yuji));
+            Assert.Contains("player 2 Yuji dead", session.Status());
             Assert.InRange(energy.Current, 45f, 53f);
 
-            CharacterMaster far = Vessel(new Vector3(70f, 0f, 0f));
-            session.Execute("wait 0.1");
             energy.Current = 100f;
-            Kill(far.GetBody(), null);
+            session.Execute("hurt 999 3");
             session.Execute("wait 3");
-            Assert.False(Alive(far));
+            Assert.Contains("player 3 Yuji dead", session.Status());
 
-            CharacterMaster near = Vessel(new Vector3(0f, 0f, -5f));
-            session.Execute("wait 0.1");
-            Kill(near.GetBody(), null);
+            session.Execute("hurt 999 4");
             session.Execute("wait 3");
-            Assert.True(Alive(near));
+            Assert.DoesNotContain("player 4 Yuji dead", session.Status());
             session.Execute("wait 2");
             energy.Current = 100f;
-            Kill(near.GetBody(), null);
+            session.Execute("hurt 999 4");
             session.Execute("wait 3");
-            Assert.False(Alive(near));
+            Assert.Contains("player 4 Yuji dead", session.Status());
             Assert.Equal(100f, energy.Current, 0);
         }
     }

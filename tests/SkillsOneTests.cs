@@ -71,10 +71,10 @@ namespace Sukuna.Tests
         {
             Session session = Begin("enemy 0 0 11");
             session.Execute("press primary");
-            List<float>[] hits = Hits(session, 2.6f);
+            List<float>[] hits = Hits(session, 3.6f);
             session.Execute("release primary");
-            // The finisher (51.5) and its slash (6.7) strike the near dummy on one frame.
-            Assert.Equal(new[] { 22.4f, 24.6f, 29.1f, 58.2f }, hits[0]);
+            // The finisher (51.5) and its slash (6.7) strike the near dummy on one frame; then the chain starts over.
+            Assert.Equal(new[] { 22.4f, 24.6f, 29.1f, 58.2f, 22.4f, 24.6f }, hits[0]);
             Assert.Equal(new[] { 6.7f }, hits[1]);
         }
 

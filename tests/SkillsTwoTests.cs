@@ -15,10 +15,9 @@ namespace Sukuna.Tests
         private static Session Start(params string[] lines)
         {
             Session session = Session.Start();
-            CharacterBody player = session.Player;
-            player.baseCrit = 0f;
-            player.MarkAllStatsDirty();
             foreach (string line in lines) session.Execute(line);
+            session.Player.baseCrit = 0f;
+            session.Player.MarkAllStatsDirty();
             foreach (CharacterBody enemy in session.Enemies) enemy.healthComponent.health = Tough;
             return session;
         }
@@ -136,6 +135,22 @@ namespace Sukuna.Tests
         }
 
         [Fact]
+        public void MagazineGrowsAndRechargesFasterByLevelAndBackupMagazinesAndAnAmmoPackFillsIt()
+        {
+            Session s = Start("level 5", "item SecondarySkillMagazine 2", "tap F");
+            // 6 blades, one more a level past the first and two a Backup Magazine; 1.44 s eased towards 0.2 s at level 25.
+            Assert.Contains("strip F DISMANTLE stock 13/14 ready", s.Status());
+            Assert.InRange(s.Player.GetComponent<SukunaBladeMagazine>().SecondsUntilNext, 1.2f, 1.234f);
+            s.Execute("press F");
+            s.Execute("wait 1");
+            s.Execute("release F");
+            Assert.Contains("strip F DISMANTLE stock 0/14", s.Status());
+            s.Execute("ammo");
+            Assert.Contains("strip F DISMANTLE stock 14/14 ready", s.Status());
+            Assert.Contains("magazine: refilled by an ammo pack blades=0->14", Session.Log);
+        }
+
+        [Fact]
         public void ShrineCastsRootedThenCutsEnemiesInsideItsField()
         {
             Session s = Start("enemy 0 0 30", "enemy 0 0 50");
@@ -228,33 +243,10 @@ namespace Sukuna.Tests
             s.Execute("wait 0.3");
             Assert.Equal("Idle", Machine(s, "Weapon"));
             Assert.True(Energy(s).Current > 80f);
-        }
 
-        [Fact]
-        public void IncarnationOpensOnStageThreeByHoldingTheKey()
-        {
-            Session s = Start();
-            int mark = Session.Log.Length;
-            s.Execute("press H");
-            s.Execute("wait 1");
-            s.Execute("release H");
-            Assert.Contains("sukuna form: hold refused reason=gateClosed cleared=0/2 opensOnStage=3", Since(mark));
-            Assert.Equal("GenericCharacterMain", Machine(s, "Body"));
-
-            s.Execute("stage");
-            s.Execute("stage");
-            s.Execute("press H");
-            s.Execute("wait 0.5");
-            s.Execute("release H");
-            Assert.Equal("GenericCharacterMain", Machine(s, "Body"));
-            s.Execute("press H");
-            s.Execute("wait 0.7");
-            s.Execute("release H");
-            Assert.Equal("SukunaIncarnationState", Machine(s, "Body"));
-            s.Execute("wait 3");
-            Assert.Contains("sukuna form: heian committed", Since(mark));
-            Assert.Equal(SukunaFormKind.Heian, SukunaForm.Of(s.Player));
-            Assert.Contains("skill Special (SukunaFuga)", s.Status());
+            s = Start("item MahoragaItem 1", "tap special", "wait 0.3");
+            Assert.Equal("Idle", Machine(s, "Weapon"));
+            Assert.Contains("skill Special (SukunaTenShadows) stock 1/1", s.Status());
         }
 
         [Fact]

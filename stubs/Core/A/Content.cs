@@ -1,8 +1,9 @@
-// Stand-in for the shared core's content side: asset folders, the shared content pack, the character roster, the expansion and clone clean-up.
+// Stand-in for the shared core's content side: asset folders, the shared content pack, the character roster, the vessel character, the expansion and clone clean-up.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using R2API;
 using RoR2;
 using RoR2.ContentManagement;
 using RoR2.ExpansionManagement;
@@ -91,6 +92,22 @@ namespace GojoSatoruMod.Content
 
         public static JujutsuCharacter ForBody(CharacterBody body) =>
             body ? roster.Find(c => !string.IsNullOrEmpty(c.BodyPrefix) && body.name.StartsWith(c.BodyPrefix, StringComparison.Ordinal)) : null;
+    }
+
+    /// <summary>The core's vessel character, plain: a survivor on the game's Merc body with no skills of its own.</summary>
+    public static partial class YujiSurvivor
+    {
+        public static void Initialize()
+        {
+            GameObject body = PrefabAPI.InstantiateClone(LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterBodies/MercBody"), "YujiBody", true);
+            body.GetComponent<CharacterBody>().baseNameToken = "Yuji";
+            SurvivorDef survivor = ScriptableObject.CreateInstance<SurvivorDef>();
+            survivor.name = survivor.cachedName = "Yuji";
+            survivor.bodyPrefab = body;
+            JujutsuContentPack.BodyPrefabs.Add(body);
+            JujutsuContentPack.SurvivorDefs.Add(survivor);
+            JujutsuCharacters.Register(new JujutsuCharacter { Key = "Yuji", BodyPrefix = "YujiBody", Survivor = survivor });
+        }
     }
 
     public static partial class JujutsuExpansion

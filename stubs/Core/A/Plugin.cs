@@ -4,6 +4,7 @@ using System.Collections;
 using System.Collections.Generic;
 using BepInEx;
 using BepInEx.Logging;
+using GojoSatoruMod.Components;
 using GojoSatoruMod.Content;
 using RoR2.ContentManagement;
 
@@ -23,6 +24,13 @@ namespace GojoSatoruMod
             JujutsuConfig.Bind(Config);
             JujutsuContentPack.Expansions.Add(JujutsuExpansion.Def);
             ContentManager.collectContentPackProviders += add => add(new JujutsuContentPack.Provider());
+            JujutsuStartup.Survivor("Yuji", YujiSurvivor.Initialize);
+            // An ammo pack also refills what the characters keep outside their skill stocks.
+            On.RoR2.SkillLocator.ApplyAmmoPack += (orig, self) =>
+            {
+                orig(self);
+                foreach (IJujutsuAmmoPackRefill refill in self.GetComponents<IJujutsuAmmoPackRefill>()) refill.RefillFromAmmoPack();
+            };
         }
     }
 

@@ -1,4 +1,5 @@
-// Stand-in for RoR2's buffs, items and inventory (nothing gives items, so every count is 0): BuffDef/BuffIndex, ItemDef, Inventory, RoR2Content.Buffs/Items/Artifacts (made on first access).
+// Stand-in for RoR2's buffs, items and inventory (counts given by GiveItem): BuffDef/BuffIndex, ItemDef, Inventory, RoR2Content.Buffs/Items/Artifacts (made on first access).
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace RoR2
@@ -22,7 +23,10 @@ namespace RoR2
 
     public partial class Inventory : MonoBehaviour
     {
-        public int GetItemCountEffective(ItemDef itemDef) => 0;
+        readonly Dictionary<ItemDef, int> counts = new Dictionary<ItemDef, int>();
+
+        public void GiveItem(ItemDef itemDef, int count = 1) => counts[itemDef] = GetItemCountEffective(itemDef) + count;
+        public int GetItemCountEffective(ItemDef itemDef) => itemDef && counts.TryGetValue(itemDef, out int n) ? n : 0;
         public int GetItemCountPermanent(ItemDef itemDef) => GetItemCountEffective(itemDef);
     }
 

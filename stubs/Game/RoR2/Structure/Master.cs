@@ -1,4 +1,4 @@
-// Stand-in for RoR2's masters: CharacterMaster (spawn, respawn, death, revive and true-kill hooks), minion ownership, the player controller and user, loadouts.
+// Stand-in for RoR2's masters: CharacterMaster (spawn, respawn, death and revive hooks), minion ownership, the player controller and user, loadouts.
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using UnityEngine;
@@ -92,7 +92,7 @@ namespace RoR2
         {
             CharacterBody body = master.GetBody();
             InputBankTest bank = body ? body.GetComponent<InputBankTest>() : null;
-            if (!bank) return;
+            if (!bank || !networkUser || !networkUser.isLocalPlayer) return;
             bank.skill1.PushState(Input.GetKey(KeyCode.Mouse0));
             bank.skill2.PushState(Input.GetKey(KeyCode.Mouse1));
             bank.skill3.PushState(Input.GetKey(KeyCode.LeftShift));

@@ -30,16 +30,23 @@ namespace RoR2
         {
             instance = new GameObject("Run").AddComponent<Run>();
             onRunStartGlobal?.Invoke(instance);
+            instance.AddPlayer(survivor, Vector3.zero).playerCharacterMasterController.networkUser.isLocalPlayer = true;
+            new GameObject("HUD").AddComponent<HUD>();
+            return instance;
+        }
+
+        /// <summary>A player joining the run on the player team; only the local one reads the keys.</summary>
+        public CharacterMaster AddPlayer(SurvivorDef survivor, Vector3 position)
+        {
             GameObject player = new GameObject("PlayerMaster", typeof(Inventory), typeof(CharacterMaster), typeof(PlayerCharacterMasterController));
             CharacterMaster master = player.GetComponent<CharacterMaster>();
             master.teamIndex = TeamIndex.Player;
             master.bodyPrefab = survivor.bodyPrefab;
             PlayerCharacterMasterController controller = player.GetComponent<PlayerCharacterMasterController>();
             controller.networkUser = new GameObject("NetworkUser").AddComponent<NetworkUser>();
-            onPlayerFirstCreatedServer?.Invoke(instance, controller);
-            master.SpawnBody(Vector3.zero, Quaternion.identity);
-            new GameObject("HUD").AddComponent<HUD>();
-            return instance;
+            onPlayerFirstCreatedServer?.Invoke(this, controller);
+            master.SpawnBody(position, Quaternion.identity);
+            return master;
         }
 
         public CharacterBody SpawnEnemy(Vector3 position)

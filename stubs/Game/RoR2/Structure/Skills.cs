@@ -150,5 +150,12 @@ namespace RoR2
 
         public GenericSkill primary, secondary, utility, special;
         public PassiveSkill passiveSkill;
+
+        /// <summary>What an ammo pack does on pickup: every skill restocked, through the hookable method.</summary>
+        public void ApplyAmmoPack() => On.RoR2.SkillLocator.Run(this, self =>
+        {
+            foreach (GenericSkill skill in new[] { self.primary, self.secondary, self.utility, self.special })
+                if (skill) skill.stock = Mathf.Max(skill.stock, skill.maxStock);
+        });
     }
 }

@@ -36,7 +36,7 @@ namespace UnityEngine.Networking
     {
         // Unity requires a NetworkIdentity beside every NetworkBehaviour; it is added here on first use.
         public NetworkInstanceId netId => (GetComponent<NetworkIdentity>() ?? gameObject.AddComponent<NetworkIdentity>()).netId;
-        public bool isLocalPlayer => true;
+        public bool isLocalPlayer { get; internal set; }
     }
 
     public static partial class NetworkServer
