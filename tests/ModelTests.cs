@@ -27,7 +27,6 @@ namespace Sukuna.Tests
             GameObject imported = Bone(model, "SukunaImportedModel").gameObject;
             Assert.NotNull(imported.GetComponent<SukunaHeianArms>());
             Assert.NotNull(imported.GetComponent<SukunaBladeTrail>());
-            Assert.Null(imported.GetComponent<SukunaModelRetargeter>());
             Assert.Equal(6, model.GetComponent<CharacterModel>().baseRendererInfos.Length);
             Assert.Equal(new[] { "skinSukunaDEFAULT", "skinSukunaSHIRTLESS", "skinSukunaHEIAN", "skinSukunaSHINJUKU", "skinSukunaSENDAI" },
                 model.GetComponent<ModelSkinController>().skins.Select(s => s.name));
@@ -73,14 +72,6 @@ namespace Sukuna.Tests
             Assert.DoesNotContain("rig applied", log);
             Assert.DoesNotContain("blade trail: built", log);
             Assert.Contains("Ryomen Sukuna 1.4.4 loaded", log);
-        }
-
-        [Fact]
-        public void RigWithoutMixamoHipsIsRetargetedFromTheStockAnimator()
-        {
-            string log = RunHost(assets => File.WriteAllBytes(Path.Combine(assets, "sukuna.model"), Model("root.x", "", 2, 1f)), "wait 0.5\n");
-            Assert.Contains("model: rig applied prefab=RyomenSukunaBody bones=1 renderers=1 meshParts=1 anim=retarget", log);
-            Assert.Contains("[Warning:Satoru Gojo] retarget: Mercenary bones unresolved animator=mdlMerc", log);
         }
 
         [Fact]

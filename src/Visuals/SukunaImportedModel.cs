@@ -154,9 +154,8 @@ namespace GojoSatoruMod.Visuals
                     .Configure(originalRenderers, importedRenderers, originalLights);
                 importedRoot.AddComponent<SukunaMixamoAnimationDriver>()
                     .Configure(modelData.BoneNames, skeleton);
-                // A rig without mixamorig:Hips is animated by retargeting the stock Animator.
+                // Used only to label the log line at the end.
                 bool nativeMixamo = Array.IndexOf(modelData.BoneNames, "mixamorig:Hips") >= 0;
-                if (!nativeMixamo) importedRoot.AddComponent<SukunaModelRetargeter>().Configure(originalAnimator, modelData.BoneNames, skeleton);
                 importedRoot.AddComponent<GojoModelAnimator>().Configure(characterModel, modelData.BoneNames, skeleton);
                 SukunaHeianArms heianArms = importedRoot.AddComponent<SukunaHeianArms>();
                 // Guards the index so a shorter group array yields null instead of throwing.
