@@ -75,7 +75,7 @@ namespace Sukuna.Tests
         }
 
         [Fact]
-        public void HeianArmsFollowTheUpperArmsOnlyInTheHeianOutfitAndSwitchPresets()
+        public void HeianArmsFollowTheUpperArmsOnlyInTheHeianOutfitAndTheRecipeOfEachState()
         {
             Session session = Session.Start();
             Assert.Contains("heian: servo linked arms=8 fingers=30/30 hostFingers=30/30 poses=6 hostPoses=1", Session.Log);
@@ -90,16 +90,22 @@ namespace Sukuna.Tests
             // Standing, the lower pair hangs and follows the upper arms with a gain of 0.15.
             Assert.InRange(Quaternion.Angle(rest, lower.rotation), 8f, 10f);
 
-            int from = Session.Log.Length;
-            session.Execute("console jjk_heian_arms bold");
-            session.Execute("console jjk_heian_arms status");
-            session.Execute("console jjk_heian_arms wild");
-            session.Execute("console jjk_heian_arms safe");
-            string log = Session.Log.Substring(from);
-            Assert.Contains("jjk_heian_arms: preset bold (was safe)", log);
-            Assert.Contains("heian: status root=RyomenSukunaBody skin=on", log);
+            session.Player.GetComponent<CursedEnergyController>().FreeCasts = true;
+            string Status(params string[] commands)
+            {
+                int from = Session.Log.Length;
+                foreach (string command in commands.Append("console jjk_heian_arms status")) session.Execute(command);
+                return Session.Log.Substring(from);
+            }
+            string log = Status("press W", "wait 0.5", "console jjk_heian_arms status", "console jjk_heian_arms bold", "wait 0.1");
+            Assert.Contains("pose=Run recipe=[Run mode=clone attractor=Hang", log);
+            Assert.Contains("pose=Run recipe=[Run/bold mode=clone attractor=Guard", log);
+            log = Status("console jjk_heian_arms wild", "console jjk_heian_arms safe", "release W", "tap primary", "wait 0.1");
             Assert.Contains("jjk_heian_arms: give safe, bold or status", log);
-            Assert.Contains("jjk_heian_arms: preset safe (was bold)", log);
+            Assert.Contains("pose=Punch recipe=[Punch mode=clone attractor=Rest", log);
+            Assert.Contains("pose=Cleave recipe=[Cleave mode=hold table=Channel", Status("wait 1.5", "tap secondary", "wait 0.2"));
+            Assert.Contains("pose=Fuga recipe=[Fuga mode=hold table=Kindle", Status("wait 1", "tap special", "wait 0.5"));
+            Assert.Contains("pose=Domain recipe=[Domain mode=hold table=Shrine", Status("wait 3", "tap V", "wait 0.5"));
         }
 
         [Theory]
