@@ -25,7 +25,7 @@ namespace RoR2
     {
         readonly Dictionary<ItemDef, int> counts = new Dictionary<ItemDef, int>();
 
-        public void GiveItem(ItemDef itemDef, int count = 1) => counts[itemDef] = GetItemCountEffective(itemDef) + count;
+        public void GiveItem(ItemDef itemDef, int count) => counts[itemDef] = GetItemCountEffective(itemDef) + count;
         public int GetItemCountEffective(ItemDef itemDef) => itemDef && counts.TryGetValue(itemDef, out int n) ? n : 0;
         public int GetItemCountPermanent(ItemDef itemDef) => GetItemCountEffective(itemDef);
     }
