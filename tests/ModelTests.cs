@@ -75,6 +75,27 @@ namespace Sukuna.Tests
         }
 
         [Fact]
+        public void SkinIconThatFailsToDecodeGivesTheMercLookBack()
+        {
+            string icon = Path.Combine(Path.GetDirectoryName(typeof(Session).Assembly.Location), "assets", "sukuna", "skin-default.png");
+            File.WriteAllText(icon, "not an image");
+            try
+            {
+                Session.Start();
+                GameObject body = R2API.PrefabAPI.InstantiateClone(LegacyResourcesAPI.Load<GameObject>("Prefabs/CharacterBodies/MercBody"), "IconTestBody");
+                Assert.False(SukunaImportedModel.Apply(body));
+                Assert.Contains("model: build failed ex=System.IO.InvalidDataException: Sukuna texture could not be decoded: skin-default.png", Session.Log);
+                Transform model = body.GetComponent<ModelLocator>().modelTransform;
+                Assert.True(Bone(model, "MercMesh").GetComponent<SkinnedMeshRenderer>().enabled);
+                Assert.All(model.GetComponent<CharacterModel>().baseRendererInfos, info => Assert.True(info.renderer));
+            }
+            finally
+            {
+                File.Delete(icon);
+            }
+        }
+
+        [Fact]
         public void HeianArmsFollowTheUpperArmsOnlyInTheHeianOutfitAndTheRecipeOfEachState()
         {
             Session session = Session.Start();
@@ -160,6 +181,9 @@ namespace Sukuna.Tests
             Assert.DoesNotContain(trails, t => t.emitting);
             session.Execute("wait 1");
             Assert.All(trails, t => Assert.True(t.emitting));
+            // At full charge the haze is 2.3 times the full width, in world units whatever the rig's scale.
+            session.Execute("wait 2.5");
+            Assert.Equal(0.1725f, trails.Max(t => t.widthMultiplier), 3);
             session.Execute("release W");
             session.Execute("wait 1.5");
             Assert.DoesNotContain(trails, t => t.emitting);

@@ -78,9 +78,13 @@ namespace GojoSatoruMod.Components
 		{
 			active--;
 
+			// The charge goes with the component, and the stats are taken again without its bonus.
+			charge = 0f;
+
 			if (body)
 			{
 				body.onSkillActivatedAuthority -= DropTheBlades;
+				body.RecalculateStats();
 			}
 
 			// The sprint-any-direction flag is cleared on disable, so it does not stay set on the

@@ -315,7 +315,7 @@ namespace GojoSatoruMod.Visuals
             }
         }
 
-        private void CutTheAir()
+        private void CutTheAir(float alpha)
         {
             if (age < nextAirCutAt)
             {
@@ -324,6 +324,11 @@ namespace GojoSatoruMod.Visuals
             // Slashes come every 0.12 to 0.3 seconds of age, so the rate does not depend on frame
             // rate.
             nextAirCutAt = age + Random.Range(0.12f, 0.3f);
+            // The field thins the cuts: none before the seal, fewer as it fades.
+            if (Random.value >= alpha)
+            {
+                return;
+            }
             var centre = transform.position;
             var placement = Random.insideUnitSphere * (drawRadius * 0.85f);
             // Folding y upward and lifting by 0.5 keeps every slash centre above the domain floor.
@@ -619,7 +624,7 @@ namespace GojoSatoruMod.Visuals
             }
             UpdateBoundary(fieldAlpha, grow);
             UpdateShells(fieldAlpha);
-            CutTheAir();
+            CutTheAir(fieldAlpha);
             UpdateSigil(fieldAlpha);
             UpdateCurseWisps(fieldAlpha);
             // Cleared only after UpdateBoundary, so the final frame still shapes the ring at

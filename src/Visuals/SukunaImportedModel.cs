@@ -59,10 +59,13 @@ namespace GojoSatoruMod.Visuals
             // Declared outside the try so the catch can destroy a half-built hierarchy and leave
             // the prefab with its stock look.
             GameObject importedRoot = null;
+            CharacterModel characterModel = null;
+            CharacterModel.RendererInfo[] stockRendererInfos = null;
+            SkinnedMeshRenderer stockMainRenderer = null;
             try
             {
                 Plugin.Log.LogInfo("model: preparing rig prefab=" + prefab.name);
-                CharacterModel characterModel = prefab.GetComponentInChildren<CharacterModel>(true);
+                characterModel = prefab.GetComponentInChildren<CharacterModel>(true);
                 if (!characterModel)
                 {
                     Plugin.Log.LogWarning("model: CharacterModel missing prefab=" + prefab.name);
@@ -127,6 +130,8 @@ namespace GojoSatoruMod.Visuals
 
                 // The stock renderers are disabled while baseRendererInfos still lists them. Once
                 // the list is replaced below, they could no longer be reached this way.
+                stockRendererInfos = characterModel.baseRendererInfos;
+                stockMainRenderer = characterModel.mainSkinnedMeshRenderer;
                 foreach (CharacterModel.RendererInfo original in characterModel.baseRendererInfos)
                 {
                     if (original.renderer)
@@ -188,10 +193,24 @@ namespace GojoSatoruMod.Visuals
             catch (Exception exception)
             {
                 // A failure after the root was created removes every bone, mesh and helper added
-                // so far. Stock renderers may already be disabled at that point.
+                // so far. Stock renderers already disabled get their list back and are shown again.
                 if (importedRoot)
                 {
                     UnityEngine.Object.DestroyImmediate(importedRoot);
+                }
+                if (stockRendererInfos != null)
+                {
+                    foreach (CharacterModel.RendererInfo original in stockRendererInfos)
+                    {
+                        if (original.renderer)
+                        {
+                            original.renderer.enabled = true;
+                        }
+                    }
+                    characterModel.baseRendererInfos = stockRendererInfos;
+                    characterModel.mainSkinnedMeshRenderer = stockMainRenderer;
+                    characterModel.materialsDirty = true;
+                    characterModel.forceUpdate = true;
                 }
                 Plugin.Log.LogError("model: build failed ex=" + exception);
                 return false;

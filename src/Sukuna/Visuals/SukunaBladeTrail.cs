@@ -147,12 +147,9 @@ namespace GojoSatoruMod.Sukuna.Visuals
                 * share
                 * flicker;
 
-            // The width is meant in world units: undo the parent chain's scale.
-            float absX = Mathf.Abs(trail.transform.lossyScale.x);
-            // lossyScale is divided out so that a toe under a 0.01-scaled rig still gets the
-            // intended world width, here width / 0.01, which is 100 times. Near-zero scales skip
-            // the division so the result cannot blow up.
-            trail.widthMultiplier = absX > 0.0001f ? width / absX : width;
+            // The width is meant in world units, which is how a trail already draws it: the
+            // scale of the rig above the toe does not change it.
+            trail.widthMultiplier = width;
 
             // White, fading along the tail: the material's tint carries the colour.
             trail.startColor = Color.white;
